@@ -5,7 +5,6 @@ using TelnoVex.R1Engine.Common.Contracts.Requests;
 using TelnoVex.R1Engine.Common.Utils;
 using TelnoVex.R1Engine.DSP.Contracts.Base;
 using TelnoVex.R1Engine.Enums;
-using TelnoVex.R1Engine.Enums.Documenti;
 using TelnoVex.R1Engine.Enums.Promozioni;
 using TelnoVex.R1Engine.PRM.Application.Comparer;
 using TelnoVex.R1Engine.PRM.Application.Result;

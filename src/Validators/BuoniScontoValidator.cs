@@ -152,7 +152,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
 
 
                 //elimino le righe gia selezionare nel cluster globale!!
-                righeValide = righeValide.Where((w) => !numeririgausati.Contains(w.NumeroRiga));
+                righeValide = righeValide.Where((w) => !numeririgausati.Contains(w.NumeroRiga)).ToList();
                 foreach (var o in righeValide)
                 {
                     var clusterValues = new ClusterValue();

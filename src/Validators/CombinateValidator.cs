@@ -65,7 +65,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
 
                 // Lines claimed by earlier targets of this deal are removed, so each sale line
                 // fills at most one target.
-                righeValide = righeValide.Where((w) => !numeririgausati.Contains(w.NumeroRiga) && !numeririgaprecedenti.Contains(w.NumeroRiga));
+                righeValide = righeValide.Where((w) => !numeririgausati.Contains(w.NumeroRiga) && !numeririgaprecedenti.Contains(w.NumeroRiga)).ToList();
 
                 // If any target cannot be filled, the whole deal fails and nothing is returned.
                 if (righeValide.Count() == 0 || righeValide.Sum(s => s.Qta) < r.Qta)

@@ -1,10 +1,7 @@
 using TelnoVex.R1Engine.Common.Contracts;
-using TelnoVex.R1Engine.Common.Log;
 using TelnoVex.R1Engine.DSP.Contracts;
 using TelnoVex.R1Engine.Enums;
-using TelnoVex.R1Engine.Enums.ENUMS;
 using TelnoVex.R1Engine.Enums.Promozioni;
-using TelnoVex.R1Engine.PRM.Application.Contracts;
 using TelnoVex.R1Engine.PRM.Entities;
 using TelnoVex.R1Engine.PRM.Entities.ClusterFidelity;
 using System;

@@ -3,11 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TelnoVex.R1Engine.PRM.Application.Comparer;
-using TelnoVex.R1Engine.PRM.Entities.ClusterArticoliCondizione;
 using TelnoVex.R1Engine.PRM.Entities.ClusterPrezzi;
-using TelnoVex.R1Engine.PRM.Entities.PromozioneClientiEsportazioni;
 using TelnoVex.R1Engine.Enums.Promozioni;
-using TelnoVex.R1Engine.Enums.Stampa;
 using TelnoVex.R1Engine.Common.Contracts;
 using TelnoVex.R1Engine.Common;
 
