@@ -362,12 +362,13 @@ namespace TelnoVex.R1Engine.PRM.Application
                 listaclustervalue.Add(listaclustervaluefinale);
                 if (listaclustervaluefinale.Any(a => a.RighePotenziali.Count > 0))
                 {
-                    // Before trying the alternatives, every cluster's exclusions, including the
-                    // ones passed in by the caller, are cleared, so each try excludes only the
-                    // lines added below.
+                    // Before trying the alternatives, every cluster's exclusions are reset to the
+                    // ones passed in by the caller, so each try excludes only those and the lines
+                    // added below.
                     foreach (var item in righedaescludereincluster)
                     {
                         item.Value.Clear();
+                        item.Value.AddRange(righeDaEscludere);
                     }
                     if (logger != null) logger.Log($"++INIZIO VALUTAZIONE RIGHE POTENZIALI");
                     var res = listaclustervaluefinale;

@@ -161,6 +161,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                         luoghi.Add(luogo);
 
                         VenditaRigaItem full_riga = new VenditaRigaItem();
+                        full_riga.TotaleIniziale = riga.Totale;
                         full_riga.NumeroRiga = riga.NumeroRiga;
                         full_riga.CodiceArticolo = riga.CodiceArticolo;
                         full_riga.Qta = riga.Qta;
@@ -300,7 +301,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                     {
                         // Rejected lines are taken back out of the running quantity and amount so
                         // they do not count toward the caps.
-                        importototale -= riga.Totale;
+                        importototale -= full_riga2.Totale;
                         qtaTot -= riga.Qta;
                     }
                 }
