@@ -194,7 +194,11 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                         decimal centesimi = importogruppo - totaleatteso;
                         if (centesimi != 0)
                         {
-                            gruppiRighe[gruppiRighe.Count - 1].PrezzoUnitario = gruppiRighe[gruppiRighe.Count - 1].PrezzoUnitario + centesimi;
+                            // The last line's total and weight are worked out again from its new
+                            // price.
+                            var ultimariga = gruppiRighe[gruppiRighe.Count - 1];
+                            ultimariga.PrezzoUnitario = ultimariga.PrezzoUnitario + centesimi;
+                            ValidatorHelper.SetImportoRiga(ref ultimariga, 0, ultimariga.TotaleIniziale);
                         }
 
 

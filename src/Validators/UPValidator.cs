@@ -85,9 +85,13 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
 
                 UltraPersonalizzataRiga r = prezzo.UPRighe.Where(w => w.ExtCodiceArticolo.Equals(riga.CodiceArticolo)).FirstOrDefault();
 
-                // Lines with no price row for their article are skipped, but their quantity stays
-                // in the running total toward the cap.
-                if (r == null) continue;
+                // Lines with no price row for their article are skipped, and their quantity is
+                // taken back out of the running total toward the cap.
+                if (r == null)
+                {
+                    qtaTot -= riga.Qta;
+                    continue;
+                }
 
                 VenditaRigaItem full_riga = new VenditaRigaItem();
                 full_riga.TotaleIniziale = riga.Totale;

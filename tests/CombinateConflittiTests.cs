@@ -1,0 +1,135 @@
+using System.Collections.Generic;
+using System.Linq;
+using TelnoVex.R1Engine.Enums.Promozioni;
+using TelnoVex.R1Engine.PRM.Entities.Base;
+using TelnoVex.R1Engine.PRM.Entities.ClusterCombinate;
+using TelnoVex.R1Engine.PRM.Entities.ClusterSconti;
+using TelnoVex.R1Engine.PRM.Entities.ClusterUltraPersonalizzata;
+using Xunit;
+using static TelnoVex.R1Engine.PRM.Application.Tests.Dati;
+
+namespace TelnoVex.R1Engine.PRM.Application.Tests
+{
+    public class CombinateConflittiTests
+    {
+        private static Promozione PromoCombinata(Combinata combinata, params (string codice, decimal qta)[] gruppi)
+        {
+            var promo = Promo(1);
+            combinata.Id = 1;
+            combinata.PromozioneID = 1;
+            foreach (var (codice, qta) in gruppi)
+                combinata.CombinataRighe.Add(new CombinataArticoliTarget { ArticoliTarget = Codici(codice), Qta = qta });
+            promo.Combinate.Add(combinata);
+            return promo;
+        }
+
+        private static Promozione PromoUP(int id, short? priorita, UltraPersonalizzata up, params (string codice, decimal prezzo)[] prezzi)
+        {
+            var promo = Promo(id, priorita);
+            up.Id = 1;
+            up.PromozioneID = id;
+            up.ArticoliTarget ??= Tutti;
+            foreach (var (codice, prezzo) in prezzi)
+                up.UPRighe.Add(new UltraPersonalizzataRiga { ExtCodiceArticolo = codice, PrezzoVendita = prezzo });
+            promo.UltraPersonalizzate.Add(up);
+            return promo;
+        }
+
+        private static Promozione PromoSconto(int id, decimal percentuale, decimal minimo = 0)
+        {
+            var promo = Promo(id);
+            promo.Sconti.Add(new Sconto { Id = 1, PromozioneID = id, ScontoPercentuale = percentuale, MinimoSpesa = minimo, ArticoliTarget = Codici("A", "B") });
+            return promo;
+        }
+
+        [Theory, Entrambi]
+        public void A_bundle_is_sold_for_its_amount_once_per_full_set(Motore m)
+        {
+            var promo = PromoCombinata(new Combinata { Importo = 10m }, ("A", 1), ("B", 1));
+
+            var result = Validate(m, new List<Promozione> { promo }, Vendita(Riga(1, "A", 8m), Riga(2, "B", 6m), Riga(3, "A", 8m), Riga(4, "B", 6m), Riga(5, "A", 8m)));
+
+            Assert.Equal(new[] { (1, 5m, 1), (2, 5m, 1), (3, 5m, 2), (4, 5m, 2) },
+                result.Righe.OrderBy(o => o.NumeroRiga).Select(s => (s.NumeroRiga, s.Totale, s.Gruppo)));
+        }
+
+        [Theory, Entrambi]
+        public void The_rounding_cent_of_a_bundle_is_in_the_last_line_total(Motore m)
+        {
+            var promo = PromoCombinata(new Combinata { Importo = 10m }, ("A", 3));
+
+            var result = Validate(m, new List<Promozione> { promo }, Vendita(Riga(1, "A", 5m), Riga(2, "A", 5m), Riga(3, "A", 5m)));
+
+            var righe = result.Righe.OrderBy(o => o.NumeroRiga).ToList();
+            Assert.Equal(new[] { 3.33m, 3.33m, 3.34m }, righe.Select(s => s.Totale));
+            Assert.Equal(3.34m, righe[2].PrezzoVendita);
+        }
+
+        [Theory, Entrambi]
+        public void A_bundle_needs_every_group_and_stops_at_its_maximum(Motore m)
+        {
+            var mancaB = Validate(m, new List<Promozione> { PromoCombinata(new Combinata { Importo = 10m }, ("A", 1), ("B", 1)) },
+                Vendita(Riga(1, "A", 8m), Riga(2, "C", 6m)));
+            var unaVolta = Validate(m, new List<Promozione> { PromoCombinata(new Combinata { ScontoPercentuale = 50m, QtaMassimoTarget = 1 }, ("A", 1), ("B", 1)) },
+                Vendita(Riga(1, "A", 8m), Riga(2, "B", 6m), Riga(3, "A", 8m), Riga(4, "B", 6m)));
+
+            Assert.Empty(mancaB.Righe);
+            Assert.Equal(new[] { (1, 4m), (2, 3m) }, unaVolta.Righe.OrderBy(o => o.NumeroRiga).Select(s => (s.NumeroRiga, s.Totale)));
+        }
+
+        [Theory, Entrambi]
+        public void A_personal_price_replaces_the_price_of_the_listed_articles(Motore m)
+        {
+            var promo = PromoUP(1, null, new UltraPersonalizzata(), ("A", 7m), ("B", 4m));
+
+            var result = Validate(m, new List<Promozione> { promo }, Vendita(Riga(1, "A", 10m), Riga(2, "B", 5m), Riga(3, "C", 3m)));
+
+            Assert.Equal(new[] { (1, 7m), (2, 4m) }, result.Righe.OrderBy(o => o.NumeroRiga).Select(s => (s.NumeroRiga, s.Totale)));
+        }
+
+        [Theory, Entrambi]
+        public void Personal_prices_count_only_priced_lines_toward_the_target_quantities(Motore m)
+        {
+            // X has no price row: it takes no place under the maximum of 2 pieces.
+            var conMassimo = Validate(m, new List<Promozione> { PromoUP(1, null, new UltraPersonalizzata { QtaMassimoTarget = 2 }, ("A", 7m), ("B", 4m)) },
+                Vendita(Riga(1, "X", 9m), Riga(2, "A", 10m), Riga(3, "B", 5m)));
+            var sottoMinimo = Validate(m, new List<Promozione> { PromoUP(1, null, new UltraPersonalizzata { QtaMinimoTarget = 2 }, ("A", 7m)) },
+                Vendita(Riga(1, "X", 9m), Riga(2, "A", 10m)));
+
+            Assert.Equal(new[] { 2, 3 }, conMassimo.Righe.Select(s => s.NumeroRiga).OrderBy(o => o));
+            Assert.Empty(sottoMinimo.Righe);
+        }
+
+        [Theory, Entrambi]
+        public void The_heavier_benefit_wins_a_line_claimed_twice(Motore m)
+        {
+            var result = Validate(m, new List<Promozione> { PromoSconto(1, 10m), PromoSconto(2, 30m) }, Vendita(Riga(1, "A", 20m), Riga(2, "C", 5m)));
+
+            var riga = Assert.Single(result.Righe);
+            Assert.Equal(("P2", 14.00m), (riga.CodicePromo, riga.Totale));
+        }
+
+        [Theory, Entrambi]
+        public void The_lower_priority_value_breaks_a_tie(Motore m)
+        {
+            var result = Validate(m, new List<Promozione>
+            {
+                PromoUP(1, 5, new UltraPersonalizzata(), ("A", 7m)),
+                PromoUP(2, 1, new UltraPersonalizzata(), ("A", 7m)),
+            }, Vendita(Riga(1, "A", 10m)));
+
+            Assert.Equal("P2", Assert.Single(result.Righe).CodicePromo);
+        }
+
+        [Theory, Entrambi]
+        public void A_missed_minimum_drops_the_cheapest_line_and_the_rest_is_evaluated_again(Motore m)
+        {
+            // The spend outside the discounted lines must reach 50: with A and B it is 40, without
+            // B it is 60.
+            var result = Validate(m, new List<Promozione> { PromoSconto(1, 10m, 50m) }, Vendita(Riga(1, "A", 30m), Riga(2, "B", 20m), Riga(3, "C", 40m)));
+
+            Assert.Equal(1, Assert.Single(result.Righe).NumeroRiga);
+            Assert.Equal(50m, result.MinimoImportoVendita);
+        }
+    }
+}
