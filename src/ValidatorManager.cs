@@ -80,11 +80,9 @@ namespace TelnoVex.R1Engine.PRM.Application
             var listaclusters = new List<ClusterEntityBase>();
             foreach (Entities.Base.Promozione promo in listapromovalide)
             {
-                // All clusters gathered so far have their priority and promotion code rewritten by
-                // every later promotion in the loop. So each gift ends up labelled with the last
-                // promotion processed, not its own.
-                listaclusters.AddRange(promo.Omaggi.Where(w => w.MinimoSpesa < vendita.Totale));
-                listaclusters.ForEach(f =>
+                // Only this promotion's own gifts get its priority and promotion code.
+                var clusters = new List<ClusterEntityBase>(promo.Omaggi.Where(w => w.MinimoSpesa < vendita.Totale));
+                clusters.ForEach(f =>
                 {
                     if (f.CampiUtente.ContainsKey(PRIORITA))
                     {
@@ -93,6 +91,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                     f.CampiUtente.Add(PRIORITA, promo.Priorita ?? 1000);
                     f.CodicePromozione = promo.Codice;
                 });
+                listaclusters.AddRange(clusters);
             }
             var listatargetresult = new List<ClusterValue>();
             foreach (ClusterEntityBase cluster in listaclusters)
