@@ -141,9 +141,9 @@ namespace TelnoVex.R1Engine.PRM.Application
             foreach (Entities.Base.Promozione promo in listapromovalide)
             {
                 // Only vouchers whose issue minimum is strictly below the sale total are
-                // considered.
-                listaclusters.AddRange(promo.Buoni.Where(w => w.MinimoSpesaEmissione < vendita.Totale));
-                listaclusters.ForEach(f =>
+                // considered, and only this promotion's own get its priority and code.
+                var clusters = new List<ClusterEntityBase>(promo.Buoni.Where(w => w.MinimoSpesaEmissione < vendita.Totale));
+                clusters.ForEach(f =>
                 {
                     if (f.CampiUtente.ContainsKey(PRIORITA))
                     {
@@ -157,6 +157,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                     buono.MinimoSpesa = buono.MinimoSpesaEmissione;
                     f.CodicePromozione = promo.Codice;
                 });
+                listaclusters.AddRange(clusters);
             }
             var righedaescludereincluster = new Dictionary<ClusterEntityBase, List<int>>();
             if (righeDaEscludere.Count > 0)

@@ -161,6 +161,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
 
                     VenditaRigaItem riga = new VenditaRigaItem()
                     {
+                        TotaleIniziale = o.Totale,
                         NumeroRiga = o.NumeroRiga,
                         CodiceArticolo = o.CodiceArticolo,
                         Qta = o.Qta,
