@@ -15,7 +15,7 @@ var vendita = new VenditaContract { Data = new DateTime(2026, 12, 14, 11, 30, 0)
 vendita.Righe.Add(Riga(1, "TSHIRT", 25m));
 vendita.Righe.Add(Riga(2, "POLO", 35m));
 vendita.Righe.Add(Riga(3, "JEANS", 40m));
-vendita.Righe.Add(new VenditaRigaContract { NumeroRiga = 4, TipoRiga = TipoRigaVenditaEnum.Pagamento, Totale = 100m });
+vendita.Righe.Add(new VenditaRigaContract { NumeroRiga = 4, TipoRiga = TipoRigaVenditaEnum.Pagamento });
 
 var promozione = new Promozione
 {

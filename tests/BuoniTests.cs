@@ -88,7 +88,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
             var condizionato = Giornaliero(1);
             condizionato.ArticoliCondizioneEmissione = Codici("Z");
             var fuoriSistema = Vendita(new[] { Riga(1, "A", 25m) }, pagata: false);
-            fuoriSistema.Righe.Add(new Common.Contracts.VenditaRigaContract { NumeroRiga = 99, TipoRiga = TipoRigaVenditaEnum.PagamentoFuoriSistema, Totale = 25m });
+            fuoriSistema.Righe.Add(new Common.Contracts.VenditaRigaContract { NumeroRiga = 99, TipoRiga = TipoRigaVenditaEnum.PagamentoFuoriSistema });
 
             Assert.Empty(ValidateEmissioneBuoni(m, new List<Promozione> { PromoBuono(1, Giornaliero(1)) }, Vendita(Riga(1, "A", 20m))));
             Assert.Empty(ValidateEmissioneBuoni(m, new List<Promozione> { PromoBuono(1, condizionato) }, Vendita(Riga(1, "A", 25m))));

@@ -58,6 +58,8 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
 
         /// <summary>
         /// A sale of the given goods lines, paid with one payment line (unless pagata is false).
+        /// The amount is the sale's Totale; the payment line carries none, since FidelityValidator
+        /// takes every line it does not count off the sale total.
         /// </summary>
         public static VenditaContract Vendita(IEnumerable<VenditaRigaContract> merce, bool pagata = true, DateTime? data = null)
         {
@@ -66,7 +68,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
             vendita.Totale = vendita.Righe.Where(w => w.TipoRiga == TipoRigaVenditaEnum.Merce).Sum(s => s.Totale);
             vendita.TotaleQta = vendita.Righe.Where(w => w.TipoRiga == TipoRigaVenditaEnum.Merce).Sum(s => s.Qta);
             if (pagata)
-                vendita.Righe.Add(new VenditaRigaContract { NumeroRiga = 99, TipoRiga = TipoRigaVenditaEnum.Pagamento, Totale = vendita.Totale });
+                vendita.Righe.Add(new VenditaRigaContract { NumeroRiga = 99, TipoRiga = TipoRigaVenditaEnum.Pagamento });
             return vendita;
         }
 
