@@ -155,9 +155,9 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
             {
                 if (vp.TotaleAcquistiObbligatori > 0)
                 {
-                    // Strictly greater than: with 3 required purchases, the campaign completes
-                    // only when the count including this sale reaches 4.
-                    if ((counAcquisti + (conAcquisto ? 1 : 0)) > vp.TotaleAcquistiObbligatori)
+                    // With 3 required purchases, the campaign completes once the count including
+                    // this sale reaches 3.
+                    if ((counAcquisti + (conAcquisto ? 1 : 0)) >= vp.TotaleAcquistiObbligatori)
                     {
                         responseVisita.Completata = true;
                     }
