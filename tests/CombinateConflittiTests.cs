@@ -90,13 +90,13 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
         [Theory, Entrambi]
         public void Personal_prices_count_only_priced_lines_toward_the_target_quantities(Motore m)
         {
-            // X has no price row: it takes no place under the maximum of 2 pieces.
+            // X has no price row: its 2 pieces take no place under the maximum of 2 pieces.
             var conMassimo = Validate(m, new List<Promozione> { PromoUP(1, null, new UltraPersonalizzata { QtaMassimoTarget = 2 }, ("A", 7m), ("B", 4m)) },
-                Vendita(Riga(1, "X", 9m), Riga(2, "A", 10m), Riga(3, "B", 5m)));
+                Vendita(Riga(1, "A", 10m), Riga(2, "X", 9m, 2), Riga(3, "B", 5m)));
             var sottoMinimo = Validate(m, new List<Promozione> { PromoUP(1, null, new UltraPersonalizzata { QtaMinimoTarget = 2 }, ("A", 7m)) },
                 Vendita(Riga(1, "X", 9m), Riga(2, "A", 10m)));
 
-            Assert.Equal(new[] { 2, 3 }, conMassimo.Righe.Select(s => s.NumeroRiga).OrderBy(o => o));
+            Assert.Equal(new[] { 1, 3 }, conMassimo.Righe.Select(s => s.NumeroRiga).OrderBy(o => o));
             Assert.Empty(sottoMinimo.Righe);
         }
 

@@ -46,6 +46,18 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
         }
 
         [Theory, Entrambi]
+        public void Two_prices_with_no_condition_filter_each_price_their_own_target(Motore m)
+        {
+            var promo = Promo(1);
+            promo.Prezzi.Add(new Prezzo { Id = 1, PromozioneID = 1, PrezzoVendita = 1.5m, ArticoliTarget = Codici("PASTA") });
+            promo.Prezzi.Add(new Prezzo { Id = 2, PromozioneID = 1, PrezzoVendita = 2.8m, ArticoliTarget = Codici("SUGO") });
+
+            var result = Validate(m, new List<Promozione> { promo }, Vendita(Riga(1, "PASTA", 2m), Riga(2, "SUGO", 3.5m)));
+
+            Assert.Equal(new[] { ("PASTA", 1.5m), ("SUGO", 2.8m) }, result.Righe.OrderBy(o => o.NumeroRiga).Select(s => (s.CodiceArticolo, s.Totale)));
+        }
+
+        [Theory, Entrambi]
         public void Goods_discount_makes_one_piece_of_every_three_free(Motore m)
         {
             var promo = Promo(1);

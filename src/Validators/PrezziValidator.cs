@@ -79,7 +79,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 // from being offered twice.
                 var predicati = clusterprecedentivalutati.Where(w =>
                                                        w.Cluster.PromozioneID.Equals(prezzo.PromozioneID) &&
-                                                       (w.Cluster as Prezzo).ArticoliCondizione.Equals(prezzo.ArticoliCondizione) &&
+                                                       string.Equals((w.Cluster as Prezzo).ArticoliCondizione, prezzo.ArticoliCondizione) &&
                                                        (w.Cluster as Prezzo).ArticoliTarget.Equals(prezzo.ArticoliTarget) &&
                                                        (w.Cluster as Prezzo).QtaMinimoCondizione >= 0 &&
                                                        prezzo.QtaMinimoCondizione >= 0 &&

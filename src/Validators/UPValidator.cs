@@ -74,6 +74,12 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
 
             foreach (VenditaRigaContract riga in righePossibiliPerQuestoSconto)
             {
+                UltraPersonalizzataRiga r = prezzo.UPRighe.Where(w => w.ExtCodiceArticolo.Equals(riga.CodiceArticolo)).FirstOrDefault();
+
+                // Lines with no price row for their article are skipped before their quantity
+                // counts toward the cap.
+                if (r == null) continue;
+
                 // controllo massimi
                 qtaTot += riga.Qta;
 
@@ -81,16 +87,6 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 if (prezzo.QtaMassimoTarget > 0 && qtaTot > prezzo.QtaMassimoTarget)
                 {
                     break;
-                }
-
-                UltraPersonalizzataRiga r = prezzo.UPRighe.Where(w => w.ExtCodiceArticolo.Equals(riga.CodiceArticolo)).FirstOrDefault();
-
-                // Lines with no price row for their article are skipped, and their quantity is
-                // taken back out of the running total toward the cap.
-                if (r == null)
-                {
-                    qtaTot -= riga.Qta;
-                    continue;
                 }
 
                 VenditaRigaItem full_riga = new VenditaRigaItem();
