@@ -49,6 +49,18 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
         }
 
         [Fact]
+        public void A_visit_on_the_last_day_of_its_period_still_fills_that_period()
+        {
+            // Giorno is Wednesday 16 December at 11:00: a visit on Sunday 20 (or Thursday 31) at
+            // 11:00, then a sale at 17:00 that day.
+            var settimana = Visita(Campagna(IntervalloVisitaPremiataEnum.Settimana, (-4, 15, true)), Vendita(new[] { Riga(1, "A", 30m) }, true, Giorno.AddDays(4).AddHours(6)));
+            var mese = Visita(Campagna(IntervalloVisitaPremiataEnum.Mese, (-15, 15, true)), Vendita(new[] { Riga(1, "A", 30m) }, true, Giorno.AddDays(15).AddHours(6)));
+
+            Assert.Null(settimana);
+            Assert.Null(mese);
+        }
+
+        [Fact]
         public void After_a_visit_without_purchase_the_week_has_room_only_for_purchase_points()
         {
             // A purchase of 30 with a multiple threshold of 10 earns 15, cut to the 5 left of 15.

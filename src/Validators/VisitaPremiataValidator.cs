@@ -229,7 +229,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                     // Week and month rows also need a store code; lifetime rows do not.
                     return dettaglioVP.VisitaPremiataDettaglioRighe.Where(w => !string.IsNullOrEmpty(w.ExtCodiceNegozio) &&
                                                                      w.DataVisita >= DateHelper.FirstDayOfWeek(dataVendita) &&
-                                                                     w.DataVisita <= DateHelper.LastDayOfWeek(dataVendita) &&
+                                                                     w.DataVisita.Date <= DateHelper.LastDayOfWeek(dataVendita) &&
                                                                      !w.Stornato &&
                                                                      w.IDStornato <= 0 &&
                                                                      causaliVendita.Contains(w.CausaleID)
@@ -237,7 +237,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 case IntervalloVisitaPremiataEnum.Mese:
                     return dettaglioVP.VisitaPremiataDettaglioRighe.Where(w => !string.IsNullOrEmpty(w.ExtCodiceNegozio) &&
                                                                      w.DataVisita >= DateHelper.FirstDayOfMonth(dataVendita) &&
-                                                                     w.DataVisita <= DateHelper.LastDayOfMonth(dataVendita) &&
+                                                                     w.DataVisita.Date <= DateHelper.LastDayOfMonth(dataVendita) &&
                                                                      !w.Stornato &&
                                                                      w.IDStornato <= 0 &&
                                                                      causaliVendita.Contains(w.CausaleID)
@@ -264,7 +264,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 case IntervalloVisitaPremiataEnum.Settimana:
                     return dettaglioVP.VisitaPremiataDettaglioRighe.Where(w => !string.IsNullOrEmpty(w.ExtCodiceNegozio) &&
                                                                      w.DataVisita >= DateHelper.FirstDayOfWeek(dataVendita) &&
-                                                                     w.DataVisita <= DateHelper.LastDayOfWeek(dataVendita) &&
+                                                                     w.DataVisita.Date <= DateHelper.LastDayOfWeek(dataVendita) &&
                                                                      !w.Stornato &&
                                                                      w.IDStornato <= 0 &&
                                                                      causaliVendita.Contains(w.CausaleID)
@@ -272,7 +272,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 case IntervalloVisitaPremiataEnum.Mese:
                     return dettaglioVP.VisitaPremiataDettaglioRighe.Where(w => !string.IsNullOrEmpty(w.ExtCodiceNegozio) &&
                                                                      w.DataVisita >= DateHelper.FirstDayOfMonth(dataVendita) &&
-                                                                     w.DataVisita <= DateHelper.LastDayOfMonth(dataVendita) &&
+                                                                     w.DataVisita.Date <= DateHelper.LastDayOfMonth(dataVendita) &&
                                                                      !w.Stornato &&
                                                                      w.IDStornato <= 0 &&
                                                                      causaliVendita.Contains(w.CausaleID)
