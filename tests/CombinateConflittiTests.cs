@@ -78,6 +78,21 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
         }
 
         [Theory, Entrambi]
+        public void Multi_piece_lines_and_target_amounts_alone_give_a_bundle_without_error(Motore m)
+        {
+            // Each set takes whole lines: two lines of 2 pieces fill one set of 2, not two.
+            var pezzi = Validate(m, new List<Promozione> { PromoCombinata(new Combinata { ScontoPercentuale = 50m }, ("A", 2)) },
+                Vendita(Riga(1, "A", 8m, 2), Riga(2, "A", 8m, 2)));
+            // Every target has its own amount, so nothing is left to spread over the others.
+            var importi = PromoCombinata(new Combinata { Importo = 10m }, ("A", 1), ("B", 1));
+            importi.Combinate.Single().CombinataRighe.ToList().ForEach(f => f.Importo = f.ArticoliTarget == Codici("A") ? 4m : 3m);
+            var conImporti = Validate(m, new List<Promozione> { importi }, Vendita(Riga(1, "A", 8m), Riga(2, "B", 6m)));
+
+            Assert.Equal(new[] { (1, 8m), (2, 8m) }, pezzi.Righe.OrderBy(o => o.NumeroRiga).Select(s => (s.NumeroRiga, s.Totale)));
+            Assert.Equal(new[] { (1, 4m), (2, 3m) }, conImporti.Righe.OrderBy(o => o.NumeroRiga).Select(s => (s.NumeroRiga, s.Totale)));
+        }
+
+        [Theory, Entrambi]
         public void A_personal_price_replaces_the_price_of_the_listed_articles(Motore m)
         {
             var promo = PromoUP(1, null, new UltraPersonalizzata(), ("A", 7m), ("B", 4m));

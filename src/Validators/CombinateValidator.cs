@@ -33,7 +33,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
             if (combinata.CombinataRighe.Count == 0)
                 return clusterConfig;
 
-            if (vendita.Totale <= combinata.MinimoSpesa)
+            if (vendita.Totale < combinata.MinimoSpesa)
                 return clusterConfig;
 
             var qtaCorrenteCluster = righeGlobaliApplicate.Where(w => w.Cluster.PromozioneID == combinata.PromozioneID
@@ -72,8 +72,10 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                     return clusterConfig;
 
                 // The repetition count is the smallest number of full sets across all targets.
-                // Example: 5 units for a target of 2 gives 2 sets.
-                qtaResiduale = (int)Math.Min((righeValide.Sum(s => s.Qta) / r.Qta), qtaResiduale);
+                // Each set takes whole lines, so both the units and the lines must be enough.
+                // Example: 5 units on 5 lines for a target of 2 gives 2 sets; one line of 2 units
+                // gives none.
+                qtaResiduale = (int)Math.Min(Math.Min(righeValide.Sum(s => s.Qta), righeValide.Count()) / r.Qta, qtaResiduale);
 
                 empitem.Righe = righeValide.ToList();
                 empitem.Importo = r.Importo;
@@ -98,7 +100,8 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 }
 
 
-                if (totaleimporto > 0)
+                // With no target left without an amount, nothing is spread.
+                if (totaleimporto > 0 && uselist.Any((w) => w.Importo == 0))
                 {
                     var righecombinateSenzaImporto = uselist.Where((w) => w.Importo == 0).ToList();
                     // Example: 10.00 over 3 units gives 3.33 each, 9.99 in total, and the 0.01
@@ -134,8 +137,8 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                         for (int j = 0; j < gruppoRighe.CombinataTarget.Qta; j++)
                         {
                             // The cursor advances across repetitions, so repetition i takes the
-                            // next cheapest unused lines. This relies on the count check at 353 to
-                            // stay within the list.
+                            // next cheapest unused lines. The repetition count keeps it within the
+                            // list.
                             var item = gruppoRighe.Righe[gruppoRighe.UltimoIndiceRiga];
                             VenditaRigaItem riga = new VenditaRigaItem()
                             {
