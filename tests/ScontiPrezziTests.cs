@@ -58,6 +58,20 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
         }
 
         [Theory, Entrambi]
+        public void A_price_for_two_pieces_groups_the_lines_two_by_two(Motore m)
+        {
+            // Lines 3 and 4 form one group worth 2.00, which beats the 80% discount on B (1.60).
+            var prezzo = Promo(1);
+            prezzo.Prezzi.Add(new Prezzo { Id = 1, PromozioneID = 1, PrezzoVendita = 1m, QtaMinimoTarget = 2, ArticoliTarget = Codici("A", "B") });
+            var sconto = Promo(2);
+            sconto.Sconti.Add(new Sconto { Id = 1, PromozioneID = 2, ScontoPercentuale = 80m, ArticoliTarget = Codici("B") });
+
+            var result = Validate(m, new List<Promozione> { prezzo, sconto }, Vendita(Riga(1, "A", 2m), Riga(2, "A", 2m), Riga(3, "B", 2m), Riga(4, "A", 2m)));
+
+            Assert.Equal(new[] { "P1", "P1", "P1", "P1" }, result.Righe.OrderBy(o => o.NumeroRiga).Select(s => s.CodicePromo));
+        }
+
+        [Theory, Entrambi]
         public void Goods_discount_makes_one_piece_of_every_three_free(Motore m)
         {
             var promo = Promo(1);

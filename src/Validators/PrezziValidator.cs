@@ -187,9 +187,8 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 }
                 else
                 {
-                    // A target of zero is treated as one. A new cluster opens once the accumulated
-                    // quantity reaches the target. Because qtatemp is never reset, every line
-                    // after that point opens its own cluster.
+                    // A target of zero is treated as one. A new cluster opens once the quantity
+                    // of the current one reaches the target, and its count starts again.
                     decimal qtatarget = prezzo.QtaMinimoTarget == 0 ? 1 : prezzo.QtaMinimoTarget;
                     decimal qtatemp = 0;
                     ClusterValue item = new ClusterValue();
@@ -202,6 +201,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                             item = new ClusterValue();
                             item.Cluster = prezzo;
                             result.Add(item);
+                            qtatemp = 0;
                         }
                         item.RigheVendita.Add(rigatemp);
                         qtatemp += rigatemp.Qta;
