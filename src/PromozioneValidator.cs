@@ -544,7 +544,7 @@ namespace TelnoVex.R1Engine.PRM.Application
         var buoniRiscossi = new List<BuonoRiscosso>();
 
         var validateresult = ValutaRicorsivo(promovalide, ref clusterstmp, vendita, righedaescludereincluster, articoliSostitutivi, buoniRiscossi, minimoScontrino, true);
-        // This copy of the narrowed cluster list is the starting point for each retry on potential
+        // This copy of the full cluster list is the starting point for each retry on potential
         // lines.
         var tmpclusters = clusterstmp.ToList();
 
@@ -617,11 +617,10 @@ namespace TelnoVex.R1Engine.PRM.Application
       if (logger != null) logger.Log($"Clusters da valutare: {clusters.Count}");
       // The first pass runs with no globally applied conditions. Later passes receive everything
       // accumulated so far, so minimum-spend conditions can be met by earlier results.
-      List<ClusterValue> valuta = Valuta(ref clusters, vendita, new List<ClusterValue>(), righeDaEscludere, articoliSostitutivi, buoniRiscossi);
-
       // This is a snapshot of the full cluster list taken before Valuta narrows it through ref.
       // The restarts below and the final assignment use this snapshot.
       List<ClusterEntityBase> clusterstmp = clusters.ToList();
+      List<ClusterValue> valuta = Valuta(ref clusters, vendita, new List<ClusterValue>(), righeDaEscludere, articoliSostitutivi, buoniRiscossi);
 
       // Schema di risoluzione del conflitto, attraverso la metodologia del "Winner takes all" Specificato & Testato in "PromomagConflittualità.xlsx"
       // Winner takes all : si esegue il raggruppamento dello stesso MinimoSpesa in lotti e si redistribuisce il peso totale fra i sui cluster gruppo 

@@ -414,7 +414,7 @@ namespace TelnoVex.R1Engine.PRM.Application
         /// covered. It then enforces minimum spend. When a cluster misses its minimum, its cheapest
         /// line is excluded and the whole evaluation restarts through recursion. righeDaEscludere
         /// is changed in place and builds up across the recursive calls. clusters is restored to
-        /// the list Valuta returned on the first round.
+        /// the list it held before the first round.
         /// </summary>
         private List<ClusterValue> ValutaRicorsivo(List<Entities.Base.Promozione> promovalide, ref List<ClusterEntityBase> clusters, VenditaContract vendita, Dictionary<ClusterEntityBase, List<int>> righeDaEscludere, List<ArticoloSostitutivoItem> articoliSostitutivi, List<BuonoRiscosso> buoniRiscossi, decimal minimoIniziale, bool sommaMinimo)
         {
@@ -423,8 +423,8 @@ namespace TelnoVex.R1Engine.PRM.Application
             cicli++;
             if (logger != null) logger.Log($"INIZIO ValutaRicorsivo Ciclo: {cicli}");
             if (logger != null) logger.Log($"Clusters da valutare: {clusters.Count}");
-            var lstclustervalue = Valuta(ref clusters, vendita, new System.Collections.Generic.List<ClusterValue>(), righeDaEscludere, articoliSostitutivi, buoniRiscossi);
             var lstclustercopy = clusters.ToList();
+            var lstclustervalue = Valuta(ref clusters, vendita, new System.Collections.Generic.List<ClusterValue>(), righeDaEscludere, articoliSostitutivi, buoniRiscossi);
             var clustertotali = new List<ClusterValue>();
             clustertotali.AddRange(lstclustervalue);
             int righeinpromo = 0;
@@ -556,8 +556,8 @@ namespace TelnoVex.R1Engine.PRM.Application
                     }
                 }
             }
-            // The caller's list is reset to the clusters produced by the first Valuta round, so
-            // later calls start from the same set.
+            // The caller's list is reset to the clusters it held before the first Valuta round
+            // narrowed it, so restarts and later calls start from the same full set.
             clusters = lstclustercopy;
             return clustertotali;
         }

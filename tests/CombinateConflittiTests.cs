@@ -3,6 +3,7 @@ using System.Linq;
 using TelnoVex.R1Engine.Enums.Promozioni;
 using TelnoVex.R1Engine.PRM.Entities.Base;
 using TelnoVex.R1Engine.PRM.Entities.ClusterCombinate;
+using TelnoVex.R1Engine.PRM.Entities.ClusterPrezzi;
 using TelnoVex.R1Engine.PRM.Entities.ClusterSconti;
 using TelnoVex.R1Engine.PRM.Entities.ClusterUltraPersonalizzata;
 using Xunit;
@@ -142,9 +143,16 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
             // The spend outside the discounted lines must reach 50: with A and B it is 40, without
             // B it is 60.
             var result = Validate(m, new List<Promozione> { PromoSconto(1, 10m, 50m) }, Vendita(Riga(1, "A", 30m), Riga(2, "B", 20m), Riga(3, "C", 40m)));
+            // The line dropped from the price at 1.00 is then taken by the price at 1.50, which
+            // gave nothing while the first price held every A.
+            var prezzi = Promo(1);
+            prezzi.Prezzi.Add(new Prezzo { Id = 1, PromozioneID = 1, PrezzoVendita = 1m, MinimoSpesa = 5m, ArticoliTarget = Codici("A") });
+            prezzi.Prezzi.Add(new Prezzo { Id = 2, PromozioneID = 1, PrezzoVendita = 1.5m, ArticoliTarget = Codici("A") });
+            var riprezzata = Validate(m, new List<Promozione> { prezzi }, Vendita(Riga(1, "A", 2m), Riga(2, "A", 3m), Riga(3, "W", 4m)));
 
             Assert.Equal(1, Assert.Single(result.Righe).NumeroRiga);
             Assert.Equal(50m, result.MinimoImportoVendita);
+            Assert.Equal(new[] { (1, 2, 1.5m), (2, 1, 1m) }, riprezzata.Righe.OrderBy(o => o.NumeroRiga).Select(s => (s.NumeroRiga, s.ClusterId, s.Totale)));
         }
     }
 }
