@@ -249,13 +249,13 @@ namespace TelnoVex.R1Engine.PRM.Application
 
       //Gestione delle righe da escludere dalla promozione, è valida negli step di validazione successivi
       var righedaescludereincluster = new Dictionary<ClusterEntityBase, List<int>>();
-      // The same exclusion list instance is shared by every cluster, so an exclusion added for one
-      // cluster during recursion applies to all of them.
+      // Each cluster gets its own copy of the exclusion list, so an exclusion added for one
+      // cluster during recursion applies to it alone and the caller's list is left as it was.
       if (righeDaEscludere.Count > 0)
       {
         foreach (var item in clusterstmp)
         {
-          righedaescludereincluster.Add(item, righeDaEscludere);
+          righedaescludereincluster.Add(item, righeDaEscludere.ToList());
         }
       }
 

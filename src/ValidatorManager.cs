@@ -164,7 +164,7 @@ namespace TelnoVex.R1Engine.PRM.Application
             {
                 foreach (ClusterEntityBase cluster in listaclusters)
                 {
-                    righedaescludereincluster.Add(cluster, righeDaEscludere);
+                    righedaescludereincluster.Add(cluster, righeDaEscludere.ToList());
                 }
             }
             if (logger != null) logger.Log("FINE VALIDAZIONE EMISSIONE BUONI");
