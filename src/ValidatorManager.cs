@@ -1072,7 +1072,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                     }
                     foreach(var item in valutazioniarticolisenzabestchoice)
                     {
-                        if (!listasanbestchoice.Any(a => a.RigheVendita.Any(b => b.NumeroRiga == item.RigheVendita[0].NumeroRiga)))
+                        if (!listatemp.Any(a => a.RigheVendita.Any(b => b.NumeroRiga == item.RigheVendita[0].NumeroRiga)))
                         {
                             if (!listasanbestchoice.Any(a => a.RigheVendita.Any(b => b.NumeroRiga == item.RigheVendita[0].NumeroRiga)))
                                 bitflagconflitti.AddRange(item.RigheVendita.Select(s => s.RigaContract.ClustersValueId).ToList());
