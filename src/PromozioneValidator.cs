@@ -1267,10 +1267,11 @@ namespace TelnoVex.R1Engine.PRM.Application
                 tmpResult.Add(bestchoice);
               }
 
-              // Every line touched by this conflict removes all values on those lines from the
-              // remaining pool. This includes values that did not take part in the conflict, so
-              // they cannot win the same lines again.
+              // Every line touched by this conflict, or by the values chosen, removes all values
+              // on those lines from the remaining pool. This includes values that did not take
+              // part in the conflict, so they cannot win the same lines again.
               conflict.ForEach(f => artcltoremove.AddRange(f.RigheVendita));
+              tmpResult.ForEach(f => artcltoremove.AddRange(f.RigheVendita));
 
               // Elimino i clusters che sono scorrelati dalle promozioni impattanti e per i quali non è pensato di risolvere il conflitto
               foreach (var item in artcltoremove)
@@ -1283,6 +1284,8 @@ namespace TelnoVex.R1Engine.PRM.Application
             {
               // insert the calculation in tmp result
               tmpResult.Add(bestchoice);
+              // The losers leave the pool, so a later conflict cannot give them this line again.
+              clusters = clusters.Except(conflict.Except(tmpResult)).ToList();
             }
 
 

@@ -933,10 +933,11 @@ namespace TelnoVex.R1Engine.PRM.Application
                                 }
                                 addtolist.Add(bestchoice);
                             }
-                            // Every evaluation that touches any line of the clashing set is
-                            // removed from the pool, so those lines cannot be assigned twice later
-                            // in this loop.
+                            // Every evaluation that touches any line of the clashing set, or of
+                            // what was chosen, is removed from the pool, so those lines cannot be
+                            // assigned twice later in this loop.
                             clusterinconflitto.ForEach(f => arttoremove.AddRange(f.RigheVendita));
+                            addtolist.ForEach(f => arttoremove.AddRange(f.RigheVendita));
                             foreach (var item in arttoremove)
                             {
                                 var cl = clusters.Where(w => w.RigheVendita.Any(a => a.NumeroRiga.Equals(item.NumeroRiga))).ToList();
@@ -1059,11 +1060,11 @@ namespace TelnoVex.R1Engine.PRM.Application
                     var listasanbestchoice = new System.Collections.Generic.List<ClusterValue>();
                     foreach (var conflitto in valutazioniArticoliSenzaConflitti)
                     {
-                        // Second pass: potentials and held-back winners whose first line is still
-                        // free are gathered, together with those lines' claimant lists.
-                        // RisolviConflitti is then called again on them, with everything chosen so
-                        // far passed as resultPrevious.
-                        if (!listatemp.Any(a => a.RigheVendita.Any(b => b.NumeroRiga == conflitto.RigheVendita[0].NumeroRiga)))
+                        // Second pass: potentials and evaluations whose lines are all still free,
+                        // and held-back winners whose line is still free, are gathered, together
+                        // with those lines' claimant lists. RisolviConflitti is then called again
+                        // on them, with everything chosen so far passed as resultPrevious.
+                        if (!listatemp.Any(a => a.RigheVendita.Any(b => conflitto.RigheVendita.Any(c => c.NumeroRiga == b.NumeroRiga))))
                         {
                             if (!listasanbestchoice.Any(a => a.RigheVendita.Any(b => b.NumeroRiga == conflitto.RigheVendita[0].NumeroRiga)))
                                 bitflagconflitti.AddRange(conflitto.RigheVendita.Select(s => s.RigaContract.ClustersValueId).ToList());
@@ -1085,7 +1086,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                     clusters.AddRange(listasanbestchoice.Except(clusters));
                     if (resultPrevious == null)
                         resultPrevious = listatemp.ToList();
-                    else resultPrevious.AddRange(listatemp);
+                    else resultPrevious = resultPrevious.Concat(listatemp).ToList();
                     var clusterconflittifinal = RisolviConflitti(clusters, bitflagconflitti, resultPrevious);
                     listatemp.AddRange(clusterconflittifinal);
                 }
