@@ -1284,8 +1284,6 @@ namespace TelnoVex.R1Engine.PRM.Application
             {
               // insert the calculation in tmp result
               tmpResult.Add(bestchoice);
-              // The losers leave the pool, so a later conflict cannot give them this line again.
-              clusters = clusters.Except(conflict.Except(tmpResult)).ToList();
             }
 
 
@@ -1294,6 +1292,8 @@ namespace TelnoVex.R1Engine.PRM.Application
             // Values that lost this conflict and still had potential lines release those lines.
             // Every value on those lines is dropped from the pool.
             var itemstoremovecompitence = conflict.Except(tmpResult);
+            // The losers leave the pool, so a later conflict cannot give them these lines again.
+            clusters = clusters.Except(itemstoremovecompitence).ToList();
             foreach (var item in itemstoremovecompitence)
             {
               // Questo perchè se un articolo si sta riprendendo il potenziale vuol dire che lo stava perdendo

@@ -36,10 +36,10 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
             return promo;
         }
 
-        private static Promozione PromoSconto(int id, decimal percentuale, decimal minimo = 0)
+        private static Promozione PromoSconto(int id, decimal percentuale, decimal minimo, decimal massimo, params string[] codici)
         {
             var promo = Promo(id);
-            promo.Sconti.Add(new Sconto { Id = 1, PromozioneID = id, ScontoPercentuale = percentuale, MinimoSpesa = minimo, ArticoliTarget = Codici("A", "B") });
+            promo.Sconti.Add(new Sconto { Id = 1, PromozioneID = id, ScontoPercentuale = percentuale, MinimoSpesa = minimo, QtaMassimoTarget = massimo, ArticoliTarget = Codici(codici) });
             return promo;
         }
 
@@ -116,13 +116,6 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
             Assert.Empty(sottoMinimo.Righe);
         }
 
-        private static Promozione PromoScontoSu(int id, decimal percentuale, decimal massimo, params string[] codici)
-        {
-            var promo = Promo(id);
-            promo.Sconti.Add(new Sconto { Id = 1, PromozioneID = id, ScontoPercentuale = percentuale, QtaMassimoTarget = massimo, ArticoliTarget = Codici(codici) });
-            return promo;
-        }
-
         private static Promozione PromoPrezzo(int id, decimal prezzo, decimal minimo, decimal massimo, params string[] codici)
         {
             var promo = Promo(id);
@@ -135,7 +128,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
         {
             // The alternatives that beat a two-line winner take line 4 too, which no later value
             // may take again.
-            var alternative = Validate(m, new List<Promozione> { PromoScontoSu(1, 80m, 1, "A", "D"), PromoPrezzo(2, 3m, 2, 0, "A", "B", "C"), PromoScontoSu(3, 70m, 0, "A", "D"), PromoPrezzo(4, 5m, 2, 2, "A", "C") },
+            var alternative = Validate(m, new List<Promozione> { PromoSconto(1, 80m, 0, 1, "A", "D"), PromoPrezzo(2, 3m, 2, 0, "A", "B", "C"), PromoSconto(3, 70m, 0, 0, "A", "D"), PromoPrezzo(4, 5m, 2, 2, "A", "C") },
                 Vendita(Riga(1, "A", 4m), Riga(2, "A", 9m), Riga(3, "C", 3m), Riga(4, "A", 8m), Riga(5, "A", 6m), Riga(6, "C", 3m)));
             // The alternatives weighed against P2 on lines 1 and 3 lose, and stay out.
             var scartate = Validate(m, new List<Promozione> { PromoPrezzo(1, 5m, 0, 1, "B", "D"), PromoPrezzo(2, 2m, 2, 2, "A", "B", "C"), PromoPrezzo(3, 3m, 0, 0, "A", "B", "D") },
@@ -144,7 +137,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
             var secondoGiro = Validate(m, new List<Promozione> { PromoPrezzo(1, 2m, 1, 0, "B"), PromoPrezzo(2, 4m, 0, 2, "A", "B", "C", "D"), PromoPrezzo(3, 4m, 2, 0, "B", "C") },
                 Vendita(Riga(1, "C", 5m), Riga(2, "C", 8m), Riga(3, "B", 2m), Riga(4, "C", 5m), Riga(5, "B", 5m), Riga(6, "A", 7m)));
             // P4 on lines 1 and 5 loses line 1 to P1, and cannot win it back through line 5.
-            var perdente = Validate(m, new List<Promozione> { PromoScontoSu(1, 70m, 1, "D"), PromoScontoSu(2, 10m, 0, "A", "B"), PromoPrezzo(3, 5m, 0, 2, "D"), PromoPrezzo(4, 5m, 2, 0, "B", "D") },
+            var perdente = Validate(m, new List<Promozione> { PromoSconto(1, 70m, 0, 1, "D"), PromoSconto(2, 10m, 0, 0, "A", "B"), PromoPrezzo(3, 5m, 0, 2, "D"), PromoPrezzo(4, 5m, 2, 0, "B", "D") },
                 Vendita(Riga(1, "D", 7m), Riga(2, "A", 7m), Riga(3, "C", 8m), Riga(4, "C", 6m), Riga(5, "B", 6m), Riga(6, "D", 9m)));
 
             Assert.Equal(new[] { (1, "P1"), (2, "P4"), (4, "P4"), (5, "P3") }, alternative.Righe.OrderBy(o => o.NumeroRiga).Select(s => (s.NumeroRiga, s.CodicePromo)));
@@ -156,7 +149,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
         [Theory, Entrambi]
         public void The_heavier_benefit_wins_a_line_claimed_twice(Motore m)
         {
-            var result = Validate(m, new List<Promozione> { PromoSconto(1, 10m), PromoSconto(2, 30m) }, Vendita(Riga(1, "A", 20m), Riga(2, "C", 5m)));
+            var result = Validate(m, new List<Promozione> { PromoSconto(1, 10m, 0, 0, "A", "B"), PromoSconto(2, 30m, 0, 0, "A", "B") }, Vendita(Riga(1, "A", 20m), Riga(2, "C", 5m)));
 
             var riga = Assert.Single(result.Righe);
             Assert.Equal(("P2", 14.00m), (riga.CodicePromo, riga.Totale));
@@ -179,7 +172,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Tests
         {
             // The spend outside the discounted lines must reach 50: with A and B it is 40, without
             // B it is 60.
-            var result = Validate(m, new List<Promozione> { PromoSconto(1, 10m, 50m) }, Vendita(Riga(1, "A", 30m), Riga(2, "B", 20m), Riga(3, "C", 40m)));
+            var result = Validate(m, new List<Promozione> { PromoSconto(1, 10m, 50m, 0, "A", "B") }, Vendita(Riga(1, "A", 30m), Riga(2, "B", 20m), Riga(3, "C", 40m)));
             // The line dropped from the price at 1.00 is then taken by the price at 1.50, which
             // gave nothing while the first price held every A.
             var prezzi = Promo(1);
