@@ -31,7 +31,6 @@ using TelnoVex.R1Engine.PRM.Entities.ClusterUltraPersonalizzata;
 
 namespace TelnoVex.R1Engine.PRM.Application
 {
-  // Crea la classe "PromozioneValidator" per il validatore parametrico delle promozioni
   public class PromozioneValidator
   {
     #region Initializers
@@ -146,7 +145,7 @@ namespace TelnoVex.R1Engine.PRM.Application
             f.CampiUtente.Remove(PRIORITA);
           }
           // A promotion with no priority gets 1000. A lower number wins ties in GetBestChoice.
-          f.CampiUtente.Add(PRIORITA, promo.Priorita != null ? promo.Priorita : (short)1000);
+          f.CampiUtente.Add(PRIORITA, promo.Priorita != null ? promo.Priorita : 1000);
           f.CodicePromozione = promo.Codice;
         });
         clusterstmp.AddRange(clusterspromo);
@@ -237,7 +236,7 @@ namespace TelnoVex.R1Engine.PRM.Application
           {
             f.CampiUtente.Remove(PRIORITA);
           }
-          f.CampiUtente.Add(PRIORITA, promo.Priorita != null ? promo.Priorita : (short)1000);
+          f.CampiUtente.Add(PRIORITA, promo.Priorita != null ? promo.Priorita : 1000);
           var item = f as Buono;
           // For issuing, a voucher's minimum spend is its issue minimum. Redemption and Validate
           // switch it to the usage minimum, so the same instance changes value between calls.
@@ -320,7 +319,7 @@ namespace TelnoVex.R1Engine.PRM.Application
         {
           item.Cluster.CampiUtente.Remove(PRIORITA);
         }
-        item.Cluster.CampiUtente.Add(PRIORITA, item.Promozione.Priorita != null ? item.Promozione.Priorita : (short)1000);
+        item.Cluster.CampiUtente.Add(PRIORITA, item.Promozione.Priorita != null ? item.Promozione.Priorita : 1000);
 
         //Valutazione di Buoni sconto ed emissione
         if (item.Cluster is Buono)
@@ -405,19 +404,19 @@ namespace TelnoVex.R1Engine.PRM.Application
       var clusterstmp = new List<ClusterEntityBase>();
       foreach (Promozione promo in promovalide)
       {
-        var clusterttmp2 = new List<ClusterEntityBase>();
-        clusterttmp2.AddRange(promo.Fidelity);
-        clusterttmp2.AddRange(promo.FidelityProdotti);
-        clusterttmp2.ForEach(f =>
+        var clusterspromo = new List<ClusterEntityBase>();
+        clusterspromo.AddRange(promo.Fidelity);
+        clusterspromo.AddRange(promo.FidelityProdotti);
+        clusterspromo.ForEach(f =>
         {
           if (f.CampiUtente.ContainsKey(PRIORITA))
           {
             f.CampiUtente.Remove(PRIORITA);
           }
-          f.CampiUtente.Add(PRIORITA, promo.Priorita != null ? promo.Priorita : (short)1000);
+          f.CampiUtente.Add(PRIORITA, promo.Priorita != null ? promo.Priorita : 1000);
           f.CodicePromozione = promo.Codice;
         });
-        clusterstmp.AddRange(clusterttmp2);
+        clusterstmp.AddRange(clusterspromo);
       }
 
       //Gestione delle righe da escludere dalla promozione, è valida negli step di validazione successivi
@@ -427,9 +426,9 @@ namespace TelnoVex.R1Engine.PRM.Application
 
       // Fidelity starts with a zero minimum, and sommaMinimo is true, so satisfied minimums still
       // accumulate.
-      var fideliitytmp = ValutaRicorsivo(promovalide, ref clusterstmp, vendita, righedaescludereincluster, articoliSostitutivi, new List<BuonoRiscosso>(), decimal.Zero, true);
+      var fidelitytmp = ValutaRicorsivo(promovalide, ref clusterstmp, vendita, righedaescludereincluster, articoliSostitutivi, new List<BuonoRiscosso>(), decimal.Zero, true);
 
-      return ClusterValueToValidatorResult(fideliitytmp, promovalide, clusterstmp).PuntiFidelity;
+      return ClusterValueToValidatorResult(fidelitytmp, promovalide, clusterstmp).PuntiFidelity;
     }
 
     #endregion
@@ -507,21 +506,21 @@ namespace TelnoVex.R1Engine.PRM.Application
         var clusterstmp = new List<ClusterEntityBase>();
         foreach (Promozione promo in promovalide)
         {
-          var clusterttmp2 = new List<ClusterEntityBase>();
+          var clusterspromo = new List<ClusterEntityBase>();
           // Vouchers and fidelity are not gathered here. They are validated only by their own
           // methods.
-          clusterttmp2.AddRange(promo.Sconti);
-          clusterttmp2.AddRange(promo.Prezzi);
-          clusterttmp2.AddRange(promo.Omaggi);
-          clusterttmp2.AddRange(promo.Combinate);
-          clusterttmp2.AddRange(promo.UltraPersonalizzate);
-          clusterttmp2.ForEach(f =>
+          clusterspromo.AddRange(promo.Sconti);
+          clusterspromo.AddRange(promo.Prezzi);
+          clusterspromo.AddRange(promo.Omaggi);
+          clusterspromo.AddRange(promo.Combinate);
+          clusterspromo.AddRange(promo.UltraPersonalizzate);
+          clusterspromo.ForEach(f =>
           {
             if (f.CampiUtente.ContainsKey(PRIORITA))
             {
               f.CampiUtente.Remove(PRIORITA);
             }
-            f.CampiUtente.Add(PRIORITA, promo.Priorita != null ? promo.Priorita : (short)1000);
+            f.CampiUtente.Add(PRIORITA, promo.Priorita != null ? promo.Priorita : 1000);
 
             // Passo dal minimo valore di emissione a quello di utilizzo
             if (f is Buono)
@@ -531,7 +530,7 @@ namespace TelnoVex.R1Engine.PRM.Application
             }
             f.CodicePromozione = promo.Codice;
           });
-          clusterstmp.AddRange(clusterttmp2);
+          clusterstmp.AddRange(clusterspromo);
         }
 
         // Costruzione del filtro delle righe escluse per cluster
@@ -716,8 +715,8 @@ namespace TelnoVex.R1Engine.PRM.Application
         // to the spend being checked. Line-level values are accounted for by GetTotaliValutabili.
         var peso = item.Values.Where(w => w.Peso > decimal.Zero && w.RigheVendita.Count == 0).Sum(s => s.Peso);
 
-        var impotivalidi = ValidatorHelper.GetTotaliValutabili(vendita, valutatmp, item.Values, minimoIniziale, sommaminimospesa + peso, item.Values[0].RigheEscluseMinimo);
-        if ((impotivalidi.ImportoMinimo < eval.MinimoSpesa) || (impotivalidi.Qta < eval.QtaMinimoPezzi) || impotivalidi.Importo < decimal.Zero)
+        var importivalidi = ValidatorHelper.GetTotaliValutabili(vendita, valutatmp, item.Values, minimoIniziale, sommaminimospesa + peso, item.Values[0].RigheEscluseMinimo);
+        if ((importivalidi.ImportoMinimo < eval.MinimoSpesa) || (importivalidi.Qta < eval.QtaMinimoPezzi) || importivalidi.Importo < decimal.Zero)
         {
           var listatemp = new List<VenditaRigaItem>();
           item.Values.ForEach(f => listatemp.AddRange(f.RigheVendita));
@@ -765,9 +764,9 @@ namespace TelnoVex.R1Engine.PRM.Application
         var valutatmp = combindata.Except(item.Values).ToList();
         var peso = item.Values.Where(w => w.Peso > decimal.Zero && w.RigheVendita.Count == 0).Sum(s => s.Peso);
 
-        var impotivalidi = ValidatorHelper.GetTotaliValutabili(vendita, valutatmp, item.Values, progressivomin, progressivospesa + peso, item.Values[0].RigheEscluseMinimo);
+        var importivalidi = ValidatorHelper.GetTotaliValutabili(vendita, valutatmp, item.Values, progressivomin, progressivospesa + peso, item.Values[0].RigheEscluseMinimo);
 
-        if ((impotivalidi.ImportoMinimo < eval.MinimoSpesa) || (impotivalidi.Qta < eval.QtaMinimoPezzi) || impotivalidi.Importo < decimal.Zero)
+        if ((importivalidi.ImportoMinimo < eval.MinimoSpesa) || (importivalidi.Qta < eval.QtaMinimoPezzi) || importivalidi.Importo < decimal.Zero)
         {
           var listatemp = new List<VenditaRigaItem>();
           item.Values.ForEach(f => listatemp.AddRange(f.RigheVendita));
@@ -1053,21 +1052,21 @@ namespace TelnoVex.R1Engine.PRM.Application
         // Buoni Sconto
         if (cluster.BuoniSconto.Count > 0)
         {
-          foreach (BuonoScontoItem Buono in cluster.BuoniSconto)
+          foreach (BuonoScontoItem buono in cluster.BuoniSconto)
           {
-            var bonoResult = new BuonoScontoResult();
+            var buonoResult = new BuonoScontoResult();
 
-            bonoResult.Cluster = cluster.Cluster.Cluster;
-            bonoResult.ClusterId = cluster.Cluster.Id;
-            bonoResult.CodicePromo = promovalide.SingleOrDefault(s => s.Id == cluster.Cluster.PromozioneID).Codice;
-            bonoResult.PromozioneID = cluster.Cluster.PromozioneID;
-            bonoResult.ScontoPercentuale = Buono.ScontoPercentuale;
-            bonoResult.ScontoValore = Buono.ScontoValore;
-            bonoResult.DataInizioValidita = Buono.DataInizioValidita;
-            bonoResult.DataFineValidita = Buono.DataFineValidita;
-            bonoResult.MinimoSpesaUtilizzo = Buono.MinimoSpesaUtilizzo;
+            buonoResult.Cluster = cluster.Cluster.Cluster;
+            buonoResult.ClusterId = cluster.Cluster.Id;
+            buonoResult.CodicePromo = promovalide.SingleOrDefault(s => s.Id == cluster.Cluster.PromozioneID).Codice;
+            buonoResult.PromozioneID = cluster.Cluster.PromozioneID;
+            buonoResult.ScontoPercentuale = buono.ScontoPercentuale;
+            buonoResult.ScontoValore = buono.ScontoValore;
+            buonoResult.DataInizioValidita = buono.DataInizioValidita;
+            buonoResult.DataFineValidita = buono.DataFineValidita;
+            buonoResult.MinimoSpesaUtilizzo = buono.MinimoSpesaUtilizzo;
 
-            result.BuoniSconto.Add(bonoResult);
+            result.BuoniSconto.Add(buonoResult);
           }
 
         }
@@ -1084,12 +1083,12 @@ namespace TelnoVex.R1Engine.PRM.Application
           fidelityResult.Punti = cluster.PuntiFidelity;
           fidelityResult.Moltiplicatore = cluster.MoltiplicatorePuntiFidelity;
 
-          foreach (var FidelityProdotto in cluster.FidelityProdotto)
+          foreach (var fidelityProdotto in cluster.FidelityProdotto)
           {
             var fidelityProdottoResult = new FidelityProdottoResult();
-            fidelityProdottoResult.CodiceArticolo = FidelityProdotto.CodiceArticolo;
-            fidelityProdottoResult.NumeroRiga = FidelityProdotto.NumeroRiga;
-            fidelityProdottoResult.Importo = FidelityProdotto.RigaContract.Totale;
+            fidelityProdottoResult.CodiceArticolo = fidelityProdotto.CodiceArticolo;
+            fidelityProdottoResult.NumeroRiga = fidelityProdotto.NumeroRiga;
+            fidelityProdottoResult.Importo = fidelityProdotto.RigaContract.Totale;
             fidelityResult.Righe.Add(fidelityProdottoResult);
           }
 
@@ -1164,7 +1163,7 @@ namespace TelnoVex.R1Engine.PRM.Application
         List<ClusterValue> validItems = new List<ClusterValue>();
 
         // Enumerator on flags
-        bitFlags.Sort(PowerOf2Comparision);
+        bitFlags.Sort(PowerOf2Comparison);
         foreach (ulong bitflag in bitFlags)
         {
 
@@ -1377,7 +1376,7 @@ namespace TelnoVex.R1Engine.PRM.Application
 
     #endregion
 
-    #region PowerOf2Comparision
+    #region PowerOf2Comparison
 
     /// <summary>
     /// Sorts combined flags, which are lines claimed by several values, ahead of single-bit flags,
@@ -1385,7 +1384,7 @@ namespace TelnoVex.R1Engine.PRM.Application
     /// are ordered 3, 5, 4 or 5, 3, 4. This is not a strict ordering, so the order among combined
     /// flags is not fixed.
     /// </summary>
-    private int PowerOf2Comparision(ulong x, ulong y)
+    private int PowerOf2Comparison(ulong x, ulong y)
     {
       if (IsPowerOfTwo(x))
         return 1;
@@ -1509,8 +1508,8 @@ namespace TelnoVex.R1Engine.PRM.Application
             // only the current store.
             var fltrNegoziDeserialized = JsonConvert.DeserializeObject<FilterContract>(promo.Negozi);
             var expression = FilterHelper.BuildDynamicWhereClause<NegozioContract>(fltrNegoziDeserialized);
-            var test2 = listanegoziq.Where(expression);
-            if (test2.Count() > 0) governato = true;
+            var negozifiltrati = listanegoziq.Where(expression);
+            if (negozifiltrati.Count() > 0) governato = true;
           }
         }
         else
@@ -1557,8 +1556,8 @@ namespace TelnoVex.R1Engine.PRM.Application
 
           if (!string.IsNullOrEmpty(cluster.ArticoliTarget))
           {
-            var fltrNegoziDeserialized = JsonConvert.DeserializeObject<FilterContract>(cluster.ArticoliTarget);
-            var expression = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(fltrNegoziDeserialized);
+            var fltrArticoloTargetDeserialized = JsonConvert.DeserializeObject<FilterContract>(cluster.ArticoliTarget);
+            var expression = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(fltrArticoloTargetDeserialized);
             cluster.CampiUtente.Add("ARTICOLITARGET", expression);
           }
           if (!string.IsNullOrEmpty(cluster.ArticoliCondizione))
@@ -1604,8 +1603,8 @@ namespace TelnoVex.R1Engine.PRM.Application
 
           if (!string.IsNullOrEmpty(cluster.ArticoliTarget))
           {
-            var fltrNegoziDeserialized = JsonConvert.DeserializeObject<FilterContract>(cluster.ArticoliTarget);
-            var expression = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(fltrNegoziDeserialized);
+            var fltrArticoloTargetDeserialized = JsonConvert.DeserializeObject<FilterContract>(cluster.ArticoliTarget);
+            var expression = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(fltrArticoloTargetDeserialized);
             cluster.CampiUtente.Add("ARTICOLITARGET", expression);
           }
           if (!string.IsNullOrEmpty(cluster.ArticoliCondizione))
@@ -1670,8 +1669,8 @@ namespace TelnoVex.R1Engine.PRM.Application
 
           if (!string.IsNullOrEmpty(cluster.ArticoliTarget))
           {
-            var fltrNegoziDeserialized = JsonConvert.DeserializeObject<FilterContract>(cluster.ArticoliTarget);
-            var expression = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(fltrNegoziDeserialized);
+            var fltrArticoloTargetDeserialized = JsonConvert.DeserializeObject<FilterContract>(cluster.ArticoliTarget);
+            var expression = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(fltrArticoloTargetDeserialized);
             cluster.CampiUtente.Add("ARTICOLITARGET", expression);
           }
 
