@@ -78,7 +78,7 @@ namespace TelnoVex.R1Engine.PRM.Application
             }
             var listapromovalide = GetPromozioniValide(promozioni, vendita, negozio, canalepromozioneenum);
             var listaclusters = new List<ClusterEntityBase>();
-            foreach (Entities.Base.Promozione promo in listapromovalide)
+            foreach (Promozione promo in listapromovalide)
             {
                 // Only this promotion's own gifts get its priority and promotion code.
                 var clusters = new List<ClusterEntityBase>(promo.Omaggi.Where(w => w.MinimoSpesa < vendita.Totale));
@@ -96,7 +96,7 @@ namespace TelnoVex.R1Engine.PRM.Application
             var listatargetresult = new List<ClusterValue>();
             foreach (ClusterEntityBase cluster in listaclusters)
             {
-                listatargetresult.AddRange(OmaggiValidator.ValidateNoTarget(cluster as Omaggio, vendita, new System.Collections.Generic.List<ClusterValue>()));
+                listatargetresult.AddRange(OmaggiValidator.ValidateNoTarget(cluster as Omaggio, vendita, new List<ClusterValue>()));
             }
             if (logger != null) logger.Log("FINE VALIDAZIONE OMAGGI");
             return ClusterValueToValidatorResult(listatargetresult, listapromovalide, listaclusters).Omaggi;
@@ -138,7 +138,7 @@ namespace TelnoVex.R1Engine.PRM.Application
             }
             var listapromovalide = GetPromozioniValide(promozioni, vendita, negozio, canalepromozioneenum);
             var listaclusters = new List<ClusterEntityBase>();
-            foreach (Entities.Base.Promozione promo in listapromovalide)
+            foreach (Promozione promo in listapromovalide)
             {
                 // Only vouchers whose issue minimum is strictly below the sale total are
                 // considered, and only this promotion's own get its priority and code.
@@ -322,7 +322,7 @@ namespace TelnoVex.R1Engine.PRM.Application
             }
             var listapromovalide = GetPromozioniValide(promozioni, vendita, negozio, canalepromozioneenum);
             var listaclusters = new List<ClusterEntityBase>();
-            foreach (Entities.Base.Promozione promo in listapromovalide)
+            foreach (Promozione promo in listapromovalide)
             {
                 var clusters = new List<ClusterEntityBase>();
                 clusters.AddRange(promo.Sconti);
@@ -353,9 +353,9 @@ namespace TelnoVex.R1Engine.PRM.Application
             var listabuoniriscossi = new List<BuonoRiscosso>();
             var listaclustervaluefinale = ValutaRicorsivo(listapromovalide, ref listaclusters, vendita, righedaescludereincluster, articoliSostitutivi, listabuoniriscossi, minimoScontrino, true);
             var listaclustercopy = listaclusters.ToList();
-            var pesovalcorrente = listaclustervaluefinale.Sum(s => s.Peso);
-            decimal pesoclustervaloreoriginale = 0;
-            if (logger != null) logger.Log($"PESO VALUTAZIONE INIZIALE: {pesovalcorrente}");
+            var pesoiniziale = listaclustervaluefinale.Sum(s => s.Peso);
+            decimal pesofinale = 0;
+            if (logger != null) logger.Log($"PESO VALUTAZIONE INIZIALE: {pesoiniziale}");
             if (listaclustervaluefinale.Count > 0)
             {
                 var listaclustervalue = new List<List<ClusterValue>>();
@@ -402,10 +402,10 @@ namespace TelnoVex.R1Engine.PRM.Application
                 // OrderByDescending is stable and the first result was added first.
                 listaclustervaluefinale = listaclustervalue.OrderByDescending(o => o.Sum(s => s.Peso)).First();
             }
-            pesoclustervaloreoriginale = listaclustervaluefinale.Sum(s => s.Peso);
-            if (pesovalcorrente != pesoclustervaloreoriginale)
+            pesofinale = listaclustervaluefinale.Sum(s => s.Peso);
+            if (pesoiniziale != pesofinale)
                 if (logger != null) logger.Log($"!!!!SELEZIONATA BESTCHOICE DIFFERENTE DALLA VALUTAZIONE INIZIALE!!!!");
-            if (logger != null) logger.Log($"PESO RISULTATO BESTCHOICE: {pesoclustervaloreoriginale}");
+            if (logger != null) logger.Log($"PESO RISULTATO BESTCHOICE: {pesofinale}");
             if (logger != null) logger.Log("FINE VALIDAZIONE PROMOZIONI");
             return ClusterValueToValidatorResult(listaclustervaluefinale, listapromovalide, listaclusters);
         }
@@ -416,7 +416,7 @@ namespace TelnoVex.R1Engine.PRM.Application
         /// is changed in place and builds up across the recursive calls. clusters is restored to
         /// the list it held before the first round.
         /// </summary>
-        private List<ClusterValue> ValutaRicorsivo(List<Entities.Base.Promozione> promovalide, ref List<ClusterEntityBase> clusters, VenditaContract vendita, Dictionary<ClusterEntityBase, List<int>> righeDaEscludere, List<ArticoloSostitutivoItem> articoliSostitutivi, List<BuonoRiscosso> buoniRiscossi, decimal minimoIniziale, bool sommaMinimo)
+        private List<ClusterValue> ValutaRicorsivo(List<Promozione> promovalide, ref List<ClusterEntityBase> clusters, VenditaContract vendita, Dictionary<ClusterEntityBase, List<int>> righeDaEscludere, List<ArticoloSostitutivoItem> articoliSostitutivi, List<BuonoRiscosso> buoniRiscossi, decimal minimoIniziale, bool sommaMinimo)
         {
             // The conflict counter is reset on every round and is used only for logging.
             cicliconflitti = 0;
@@ -424,7 +424,7 @@ namespace TelnoVex.R1Engine.PRM.Application
             if (logger != null) logger.Log($"INIZIO ValutaRicorsivo Ciclo: {cicli}");
             if (logger != null) logger.Log($"Clusters da valutare: {clusters.Count}");
             var lstclustercopy = clusters.ToList();
-            var lstclustervalue = Valuta(ref clusters, vendita, new System.Collections.Generic.List<ClusterValue>(), righeDaEscludere, articoliSostitutivi, buoniRiscossi);
+            var lstclustervalue = Valuta(ref clusters, vendita, new List<ClusterValue>(), righeDaEscludere, articoliSostitutivi, buoniRiscossi);
             var clustertotali = new List<ClusterValue>();
             clustertotali.AddRange(lstclustervalue);
             int righeinpromo = 0;
@@ -490,7 +490,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                         if (righeDaEscludere.ContainsKey(lc.Key))
                             righeDaEscludere[lc.Key].Add(listatemp.OrderBy(o => o.TotaleIniziale).FirstOrDefault().NumeroRiga);
                         else
-                            righeDaEscludere.Add(lc.Key, new System.Collections.Generic.List<int>() { listatemp.OrderBy(o => o.TotaleIniziale).FirstOrDefault().NumeroRiga });
+                            righeDaEscludere.Add(lc.Key, new List<int>() { listatemp.OrderBy(o => o.TotaleIniziale).FirstOrDefault().NumeroRiga });
                         var listacluster2 = lstclustercopy.ToList();
                         if (logger != null) logger.Log("RIAVVIO LA VALUTAZIONE PER MANCATO MINIMO DA REVERSE");
                         clustertotali = ValutaRicorsivo(promovalide, ref listacluster2, vendita, righeDaEscludere, articoliSostitutivi, buoniRiscossi, minimoIniziale, sommaMinimo);
@@ -515,14 +515,14 @@ namespace TelnoVex.R1Engine.PRM.Application
             // passes adds its minimum and its document-level weight to the threshold seen by the
             // next clusters. For example, with minimoIniziale 10 and passing minimums 20 then 30,
             // the third cluster is checked against a base of 10 + 20 + 30 = 60.
-            var pesomanualefinale = minimoIniziale;
-            decimal pesocruciale2 = 0;
+            var progressivomin = minimoIniziale;
+            decimal progressivospesa = 0;
             foreach (var lc in listaclustervalue)
             {
                 var clusterscoinvolti = (lc.Key as IMinimoSpesa);
                 var clustervaluecorrente = clustertotali.Except(lc.Values).ToList();
                 var pesocruciale = lc.Values.Where(w => w.Peso > 0 && w.RigheVendita.Count == 0).Sum(s => s.Peso);
-                var totcorrenti = ValidatorHelper.GetTotaliValutabili(vendita, clustervaluecorrente, lc.Values, pesomanualefinale, pesocruciale2 + pesocruciale, lc.Values[0].RigheEscluseMinimo);
+                var totcorrenti = ValidatorHelper.GetTotaliValutabili(vendita, clustervaluecorrente, lc.Values, progressivomin, progressivospesa + pesocruciale, lc.Values[0].RigheEscluseMinimo);
                 if ((totcorrenti.ImportoMinimo < clusterscoinvolti.MinimoSpesa || totcorrenti.Qta < clusterscoinvolti.QtaMinimoPezzi) || totcorrenti.Importo < 0)
                 {
                     var listatemp = new List<VenditaRigaItem>();
@@ -532,7 +532,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                         if (righeDaEscludere.ContainsKey(lc.Key))
                             righeDaEscludere[lc.Key].Add(listatemp.OrderBy(o => o.TotaleIniziale).FirstOrDefault().NumeroRiga);
                         else
-                            righeDaEscludere.Add(lc.Key, new System.Collections.Generic.List<int>() { listatemp.OrderBy(o => o.TotaleIniziale).FirstOrDefault().NumeroRiga });
+                            righeDaEscludere.Add(lc.Key, new List<int>() { listatemp.OrderBy(o => o.TotaleIniziale).FirstOrDefault().NumeroRiga });
                         var listacluster2 = lstclustercopy.ToList();
                         if (logger != null) logger.Log("RIAVVIO LA VALUTAZIONE PER MANCATO MINIMO");
                         // Unlike the first check, this loop goes on after the restart, now using
@@ -551,8 +551,8 @@ namespace TelnoVex.R1Engine.PRM.Application
                 {
                     if (sommaMinimo)
                     {
-                        pesocruciale2 = pesocruciale2 + lc.Values.Where(w => w.Peso > 0 && w.RigheVendita.Count == 0).Sum(s => s.Peso);
-                        pesomanualefinale = pesomanualefinale + clusterscoinvolti.MinimoSpesa;
+                        progressivospesa = progressivospesa + lc.Values.Where(w => w.Peso > 0 && w.RigheVendita.Count == 0).Sum(s => s.Peso);
+                        progressivomin = progressivomin + clusterscoinvolti.MinimoSpesa;
                     }
                 }
             }
@@ -569,8 +569,8 @@ namespace TelnoVex.R1Engine.PRM.Application
         /// </summary>
         private List<ClusterValue> Valuta(ref List<ClusterEntityBase> clusters, VenditaContract vendita, List<ClusterValue> condizioniGlobaliApplicate, Dictionary<ClusterEntityBase, List<int>> righeDaEscludere, List<ArticoloSostitutivoItem> articoliSostitutivi, List<BuonoRiscosso> buoniRiscossi)
         {
-            System.Collections.Generic.List<ClusterValue> valutazioninonbestchoice = new System.Collections.Generic.List<ClusterValue>();
-            System.Collections.Generic.List<ClusterValue> valutazioniconflitto = new System.Collections.Generic.List<ClusterValue>();
+            List<ClusterValue> valutazionivalide = new List<ClusterValue>();
+            List<ClusterValue> valutazioniconflitto = new List<ClusterValue>();
             for (int i = 0; i < clusters.Count; i++)
             {
                 ClusterEntityBase cluster = clusters[i];
@@ -583,7 +583,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                             var res = ScontiValidator.Validate(cluster as Sconto, vendita, condizioniGlobaliApplicate, righedaescludere, articoliSostitutivi, logger);
                             res.ForEach(f =>
                             {
-                                // The priority was stored as a boxed int from promo.Priorita,
+                                // The priority was stored as a boxed short from promo.Priorita,
                                 // defaulting to 1000. The cast to short keeps it as the secondary
                                 // sort key in GetBestChoice, where a lower value wins.
                                 f.Priorita = (short)cluster.CampiUtente[PRIORITA];
@@ -695,7 +695,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                     cluster.ComparerValue = comparer++;
                 }
                 // Each distinct list of claimants becomes one conflict group for RisolviConflitti.
-                valutazioninonbestchoice = RisolviConflitti(valutazioniconflitto, vendita.Righe.Where(w => w.ClustersValueId.Count > 0).Select(s => s.ClustersValueId).Distinct().ToList(), null);
+                valutazionivalide = RisolviConflitti(valutazioniconflitto, vendita.Righe.Where(w => w.ClustersValueId.Count > 0).Select(s => s.ClustersValueId).Distinct().ToList(), null);
                 clusters = valutazioniconflitto.Select(s => s.Cluster).Distinct().ToList();
             }
             if (buoniRiscossi.Count > 0)
@@ -725,9 +725,9 @@ namespace TelnoVex.R1Engine.PRM.Application
                 }
                 // Voucher redemptions skip conflict resolution and are always added to the result.
                 valutazioniriscossione.ForEach(f => f.ComparerValue = comparer++);
-                valutazioninonbestchoice.AddRange(valutazioniriscossione);
+                valutazionivalide.AddRange(valutazioniriscossione);
             }
-            return valutazioninonbestchoice;
+            return valutazionivalide;
         }
         /// <summary>
         /// Turns evaluations into results. A positive weight with lines gives one RigaResult per
@@ -735,7 +735,7 @@ namespace TelnoVex.R1Engine.PRM.Application
         /// weight. CodicePromo lookups expect exactly one valid promotion with a matching Id.
         /// SingleOrDefault throws on duplicates and gives null when there is no match.
         /// </summary>
-        private ValidatorResult ClusterValueToValidatorResult(List<ClusterValue> clustersValue, List<Entities.Base.Promozione> promovalide, List<ClusterEntityBase> clusters)
+        private ValidatorResult ClusterValueToValidatorResult(List<ClusterValue> clustersValue, List<Promozione> promovalide, List<ClusterEntityBase> clusters)
         {
             var result = new ValidatorResult();
             foreach (ClusterValue cluster in clustersValue)
@@ -816,12 +816,12 @@ namespace TelnoVex.R1Engine.PRM.Application
                     r.BestChoice = cluster.BestChoice;
                     r.Punti = cluster.PuntiFidelity;
                     r.Moltiplicatore = cluster.MoltiplicatorePuntiFidelity;
-                    foreach(FidelityProdottoItem iten in cluster.FidelityProdotto)
+                    foreach(FidelityProdottoItem item in cluster.FidelityProdotto)
                     {
                         var fr = new FidelityProdottoResult();
-                        fr.CodiceArticolo= iten.CodiceArticolo;
-                        fr.NumeroRiga = iten.NumeroRiga;
-                        fr.Importo = iten.RigaContract.Totale;
+                        fr.CodiceArticolo= item.CodiceArticolo;
+                        fr.NumeroRiga = item.NumeroRiga;
+                        fr.Importo = item.RigaContract.Totale;
                         r.Righe.Add(fr);
                     }
                     result.PuntiFidelity.Add(r);
@@ -844,8 +844,8 @@ namespace TelnoVex.R1Engine.PRM.Application
             // or document result, or a gift.
             foreach (ClusterEntityBase cluster in clusters)
             {
-                if (cluster is IMinimoSpesa && (!(!result.Documento.Any(a => a.Cluster == cluster.Cluster && a.ClusterId == cluster.Id && a.PromozioneID == cluster.PromozioneID) &&
-                                                  !result.Righe.Any(a => a.Cluster == cluster.Cluster && a.ClusterId == cluster.Id && a.PromozioneID == cluster.PromozioneID)) ||
+                if (cluster is IMinimoSpesa && (result.Documento.Any(a => a.Cluster == cluster.Cluster && a.ClusterId == cluster.Id && a.PromozioneID == cluster.PromozioneID) ||
+                                                result.Righe.Any(a => a.Cluster == cluster.Cluster && a.ClusterId == cluster.Id && a.PromozioneID == cluster.PromozioneID) ||
                                                 result.Omaggi.Any(a => a.Cluster == cluster.Cluster && a.ClusterId == cluster.Id && a.PromozioneID == cluster.PromozioneID)))
                     result.MinimoImportoVendita += (cluster as IMinimoSpesa).MinimoSpesa;
             }
@@ -860,8 +860,8 @@ namespace TelnoVex.R1Engine.PRM.Application
         /// </summary>
         private List<ClusterValue> RisolviConflitti(List<ClusterValue> clusters, List<List<ushort>> bitFlags, List<ClusterValue> resultPrevious)
         {
-            var valutazioniArticoliSenzaConflitti = new System.Collections.Generic.List<ClusterValue>();
-            var valutazioniarticolisenzabestchoice = new System.Collections.Generic.List<ClusterValue>();
+            var valutazioniArticoliSenzaConflitti = new List<ClusterValue>();
+            var valutazioniarticolisenzabestchoice = new List<ClusterValue>();
             cicliconflitti++;
             if (logger != null) logger.Log($"***RisolviConflitti Ciclo: {cicli} - Cicli conflitti: {cicliconflitti}");
             var msglog = new StringBuilder();
@@ -873,7 +873,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                 // Lines with the fewest claimants are handled first, so lines with one owner are
                 // settled before the real conflicts. For example, [3] sorts before [1,2], which
                 // sorts before [1,2,5]. Lists of equal length keep no set order.
-                bitFlags.Sort((x, y) => ListOfShortComparision(x, y));
+                bitFlags.Sort((x, y) => ListOfShortComparison(x, y));
                 foreach (var bitflag in bitFlags)
                 {
                     if (clusters.Count == 0)
@@ -903,7 +903,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                             foreach (var s in bestchoice.RigheVendita)
                             {
                                 if (s.RigaContract.ClustersValueId.Count > 1)
-                                    bitFlags2.Add(s.RigaContract.ClustersValueId.Except(new System.Collections.Generic.List<ushort>() { bestchoice.Id }).ToList());
+                                    bitFlags2.Add(s.RigaContract.ClustersValueId.Except(new List<ushort>() { bestchoice.Id }).ToList());
                             }
                             bitFlags2 = bitFlags2.Distinct().ToList();
                             var numeririga = bestchoice.RigheVendita.Select(s => s.NumeroRiga).ToList();
@@ -951,7 +951,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                             // potential alternatives also cover its line. It goes into
                             // valutazioniarticolisenzabestchoice and is settled in the second pass
                             // at the end, instead of being taken now.
-                            var potenziali = clusters.Except(listatemp).Except(new System.Collections.Generic.List<ClusterValue> { bestchoice });
+                            var potenziali = clusters.Except(listatemp).Except(new List<ClusterValue> { bestchoice });
                             foreach (var potenziale in potenziali)
                             {
                                 if (potenziale.ClusterPotenziali.Any(a => a.RigheVendita.Select(s => s.NumeroRiga).Contains(bestchoice.RigheVendita[0].NumeroRiga)))
@@ -964,13 +964,13 @@ namespace TelnoVex.R1Engine.PRM.Application
                             if(bestchoicebreak)
                             addtolist.Add(bestchoice);
                         }
-                        var cluslto = clusterinconflitto.Except(addtolist);
-                        foreach (var item in cluslto)
+                        var clusterperdenti = clusterinconflitto.Except(addtolist);
+                        foreach (var item in clusterperdenti)
                         {
                             // The winner is never pushed back into the pool, even when the nested
                             // comparison chose the alternatives instead.
                             if (bestchoice.Id == item.Id) continue;
-                            clusters = clusters.Except(new System.Collections.Generic.List<ClusterValue>() { item }).ToList();
+                            clusters = clusters.Except(new List<ClusterValue>() { item }).ToList();
                             if (item.ClusterPotenziali.Any())
                             {
                                 foreach (var pot in item.ClusterPotenziali)
@@ -1057,7 +1057,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                 if (valutazioniArticoliSenzaConflitti.Count > 0)
                 {
                     var bitflagconflitti = new List<List<ushort>>();
-                    var listasanbestchoice = new System.Collections.Generic.List<ClusterValue>();
+                    var listasenzabestchoice = new List<ClusterValue>();
                     foreach (var conflitto in valutazioniArticoliSenzaConflitti)
                     {
                         // Second pass: potentials and evaluations whose lines are all still free,
@@ -1066,24 +1066,24 @@ namespace TelnoVex.R1Engine.PRM.Application
                         // on them, with everything chosen so far passed as resultPrevious.
                         if (!listatemp.Any(a => a.RigheVendita.Any(b => conflitto.RigheVendita.Any(c => c.NumeroRiga == b.NumeroRiga))))
                         {
-                            if (!listasanbestchoice.Any(a => a.RigheVendita.Any(b => b.NumeroRiga == conflitto.RigheVendita[0].NumeroRiga)))
+                            if (!listasenzabestchoice.Any(a => a.RigheVendita.Any(b => b.NumeroRiga == conflitto.RigheVendita[0].NumeroRiga)))
                                 bitflagconflitti.AddRange(conflitto.RigheVendita.Select(s => s.RigaContract.ClustersValueId).ToList());
-                            listasanbestchoice.Add(conflitto);
+                            listasenzabestchoice.Add(conflitto);
                         }
                     }
                     foreach(var item in valutazioniarticolisenzabestchoice)
                     {
                         if (!listatemp.Any(a => a.RigheVendita.Any(b => b.NumeroRiga == item.RigheVendita[0].NumeroRiga)))
                         {
-                            if (!listasanbestchoice.Any(a => a.RigheVendita.Any(b => b.NumeroRiga == item.RigheVendita[0].NumeroRiga)))
+                            if (!listasenzabestchoice.Any(a => a.RigheVendita.Any(b => b.NumeroRiga == item.RigheVendita[0].NumeroRiga)))
                                 bitflagconflitti.AddRange(item.RigheVendita.Select(s => s.RigaContract.ClustersValueId).ToList());
-                            listasanbestchoice.Add(item);
+                            listasenzabestchoice.Add(item);
                         }
                     }
                     // The pool is rebuilt from what was not chosen plus the gathered candidates,
                     // with duplicates left out, before the nested call.
                     clusters = clusters.Except(listatemp).ToList();
-                    clusters.AddRange(listasanbestchoice.Except(clusters));
+                    clusters.AddRange(listasenzabestchoice.Except(clusters));
                     if (resultPrevious == null)
                         resultPrevious = listatemp.ToList();
                     else resultPrevious = resultPrevious.Concat(listatemp).ToList();
@@ -1103,7 +1103,7 @@ namespace TelnoVex.R1Engine.PRM.Application
         /// <summary>
         /// Orders claimant lists by length only. Only Count is compared, never the Ids.
         /// </summary>
-        private int ListOfShortComparision(List<ushort> x, List<ushort> y)
+        private int ListOfShortComparison(List<ushort> x, List<ushort> y)
         {
             if (x.Count > y.Count)
                 return 1;
@@ -1149,7 +1149,7 @@ namespace TelnoVex.R1Engine.PRM.Application
         /// 18 still lets a sale at 18:59 through. A missing start counts as 0, and a missing end as
         /// 24.
         /// </summary>
-        public List<Entities.Base.Promozione> GetPromozioniValide(List<Entities.Base.Promozione> promozioni, VenditaContract vendita, NegozioContract negozio, CanalePromozioneEnum canale)
+        public List<Promozione> GetPromozioniValide(List<Promozione> promozioni, VenditaContract vendita, NegozioContract negozio, CanalePromozioneEnum canale)
         {
             var giornovendita = vendita.Data.DayOfWeek;
             var datavendita = vendita.Data.Date;
@@ -1161,29 +1161,29 @@ namespace TelnoVex.R1Engine.PRM.Application
             promotmp = promotmp.Where(w => (w.NuovoCliente == false || (vendita.NuovoCliente && w.NuovoCliente == true)));
             switch (giornovendita)
             {
-                case System.DayOfWeek.Sunday:
+                case DayOfWeek.Sunday:
                     promotmp = promotmp.Where(w => w.Domenica == true && (w.DomenicaOraInizio ?? 0) <= oravendita && (w.DomenicaOraFine ?? 24) >= oravendita);
                     break;
-                case System.DayOfWeek.Monday:
+                case DayOfWeek.Monday:
                     promotmp = promotmp.Where(w => w.Lunedi == true && (w.LunediOraInizio ?? 0) <= oravendita && (w.LunediOraFine ?? 24) >= oravendita);
                     break;
-                case System.DayOfWeek.Tuesday:
+                case DayOfWeek.Tuesday:
                     promotmp = promotmp.Where(w => w.Martedi == true && (w.MartediOraInizio ?? 0) <= oravendita && (w.MartediOraFine ?? 24) >= oravendita);
                     break;
-                case System.DayOfWeek.Wednesday:
+                case DayOfWeek.Wednesday:
                     promotmp = promotmp.Where(w => w.Mercoledi == true && (w.MercolediOraInizio ?? 0) <= oravendita && (w.MercolediOraFine ?? 24) >= oravendita);
                     break;
-                case System.DayOfWeek.Thursday:
+                case DayOfWeek.Thursday:
                     promotmp = promotmp.Where(w => w.Giovedi == true && (w.GiovediOraInizio ?? 0) <= oravendita && (w.GiovediOraFine ?? 24) >= oravendita);
                     break;
-                case System.DayOfWeek.Friday:
+                case DayOfWeek.Friday:
                     promotmp = promotmp.Where(w => w.Venerdi == true && (w.VenerdiOraInizio ?? 0) <= oravendita && (w.VenerdiOraFine ?? 24) >= oravendita);
                     break;
-                case System.DayOfWeek.Saturday:
+                case DayOfWeek.Saturday:
                     promotmp = promotmp.Where(w => w.Sabato == true && (w.SabatoOraInizio ?? 0) <= oravendita && (w.SabatoOraFine ?? 24) >= oravendita);
                     break;
             }
-            var listapromovalide = new List<Entities.Base.Promozione>();
+            var listapromovalide = new List<Promozione>();
             var listanegozi = new List<NegozioContract>();
             if (negozio != null)
                 listanegozi.Add(negozio);
@@ -1199,7 +1199,7 @@ namespace TelnoVex.R1Engine.PRM.Application
                     if(negozio != null)
                     {
                         var listanegozischema = JsonConvert.DeserializeObject<FilterContract>(promo.Negozi);
-                        Expression<Func<NegozioContract, bool>> whereClause = TelnoVex.R1Engine.Common.Utils.FilterHelper.BuildDynamicWhereClause<NegozioContract>(listanegozischema);
+                        Expression<Func<NegozioContract, bool>> whereClause = FilterHelper.BuildDynamicWhereClause<NegozioContract>(listanegozischema);
                         var result = query.Where(whereClause);
                         if (result.Count() > 0) negoziovalido = true;
                     }                    
@@ -1257,15 +1257,15 @@ namespace TelnoVex.R1Engine.PRM.Application
                         }
                     }
                     var expressionlist = new List<Expression<Func<ArticoloContract, bool>>>();
-                    foreach (var articoloesclusotarget in sconto.ArticoliEsclusi)
+                    foreach (var articoloescluso in sconto.ArticoliEsclusi)
                     {
-                        if (!string.IsNullOrEmpty(articoloesclusotarget.ArticoliEsclusi))
+                        if (!string.IsNullOrEmpty(articoloescluso.ArticoliEsclusi))
                         {
-                            var ftr = JsonConvert.DeserializeObject<FilterContract>(articoloesclusotarget.ArticoliEsclusi);
+                            var ftr = JsonConvert.DeserializeObject<FilterContract>(articoloescluso.ArticoliEsclusi);
                             if (ftr.Predicates.Count > 0)
                             {
-                                Expression<Func<ArticoloContract, bool>> exparticologa = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(ftr);
-                                expressionlist.Add(exparticologa);
+                                Expression<Func<ArticoloContract, bool>> exparticoloescluso = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(ftr);
+                                expressionlist.Add(exparticoloescluso);
                             }
                         }
                     }
@@ -1297,15 +1297,15 @@ namespace TelnoVex.R1Engine.PRM.Application
                         }
                     }
                     var expressionlist = new List<Expression<Func<ArticoloContract, bool>>>(); 
-                    foreach (var articoloesclusotarget in prezzo.ArticoliEsclusi)
+                    foreach (var articoloescluso in prezzo.ArticoliEsclusi)
                     {
-                        if (!string.IsNullOrEmpty(articoloesclusotarget.ArticoliEsclusi))
+                        if (!string.IsNullOrEmpty(articoloescluso.ArticoliEsclusi))
                         {
-                            var ftr = JsonConvert.DeserializeObject<FilterContract>(articoloesclusotarget.ArticoliEsclusi);
+                            var ftr = JsonConvert.DeserializeObject<FilterContract>(articoloescluso.ArticoliEsclusi);
                             if (ftr.Predicates.Count > 0)
                             {
-                                Expression<Func<ArticoloContract, bool>> exparticologa = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(ftr);
-                                expressionlist.Add(exparticologa);
+                                Expression<Func<ArticoloContract, bool>> exparticoloescluso = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(ftr);
+                                expressionlist.Add(exparticoloescluso);
                             }
                         }
                     }
@@ -1356,15 +1356,15 @@ namespace TelnoVex.R1Engine.PRM.Application
                         }
                     }
                     var expressionlist = new List<Expression<Func<ArticoloContract, bool>>>();
-                    foreach (var articoloesclusotarget in omaggio.ArticoliEsclusi)
+                    foreach (var articoloescluso in omaggio.ArticoliEsclusi)
                     {
-                        if (!string.IsNullOrEmpty(articoloesclusotarget.ArticoliEsclusi))
+                        if (!string.IsNullOrEmpty(articoloescluso.ArticoliEsclusi))
                         {
-                            var ftr = JsonConvert.DeserializeObject<FilterContract>(articoloesclusotarget.ArticoliEsclusi);
+                            var ftr = JsonConvert.DeserializeObject<FilterContract>(articoloescluso.ArticoliEsclusi);
                             if (ftr.Predicates.Count > 0)
                             {
-                                Expression<Func<ArticoloContract, bool>> exparticologa = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(ftr);
-                                expressionlist.Add(exparticologa);
+                                Expression<Func<ArticoloContract, bool>> exparticoloescluso = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(ftr);
+                                expressionlist.Add(exparticoloescluso);
                             }
                         }
                     }
