@@ -192,10 +192,10 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                     && w.Cluster.Id == buono.Id && w.Cluster.Cluster == buono.Cluster))
                     return clusterConfig;
 
-                var righenovita = vendita.Righe.Where(w => w.TipoRiga.Equals(TipoRigaVenditaEnum.Merce)).Select(s => s.Articolo).AsQueryable();
+                var articolimerce = vendita.Righe.Where(w => w.TipoRiga.Equals(TipoRigaVenditaEnum.Merce)).Select(s => s.Articolo).AsQueryable();
                 var articolidaescludere = new List<ArticoloContract>();
                 if (buono.EscludiNovita)
-                    articolidaescludere.AddRange(righenovita.Where((w) => w.Novita));
+                    articolidaescludere.AddRange(articolimerce.Where((w) => w.Novita));
 
                 // Precompiled exclusion predicates stored under this key replace the JSON filters
                 // in ArticoliEsclusiUtilizzo.
@@ -204,7 +204,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                     var articoliesclusiriscossione =(List<System.Linq.Expressions.Expression<Func<ArticoloContract, bool>>>) buono.CampiUtente["ARTICOLIESCLUSIRISC"];
                     foreach (System.Linq.Expressions.Expression<Func<ArticoloContract, bool>> whereclause in articoliesclusiriscossione)
                     {
-                        articolidaescludere.AddRange(righenovita.Where(whereclause));
+                        articolidaescludere.AddRange(articolimerce.Where(whereclause));
                     }
                 }
                 else
@@ -221,7 +221,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                                 var filterArticoliBuono = FilterHelper
                                     .BuildDynamicWhereClause<ArticoloContract>(filterContract);
 
-                                articolidaescludere.AddRange(righenovita.Where(filterArticoliBuono));
+                                articolidaescludere.AddRange(articolimerce.Where(filterArticoliBuono));
                             }
                         }
                     }

@@ -57,8 +57,8 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
     
             foreach (var r in combinata.CombinataRighe)
             {
-                var empitem = new CombinataItem();
-                empitem.CombinataTarget = r;
+                var combinataItem = new CombinataItem();
+                combinataItem.CombinataTarget = r;
 
                 var righeValide = ValidatorHelper.GetRigheValide(combinata, vendita.Righe, RegolaOrdinamentoArticoliEnum.MenoCaro, false,
                 combinata.QtaMinimoCondizione, combinata.ArticoliCondizione, r.ArticoliTarget, new List<string>(), false, righeDaEscludere, articoliSostitutivi, logger);
@@ -77,10 +77,10 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 // gives none.
                 qtaResiduale = (int)Math.Min(Math.Min(righeValide.Sum(s => s.Qta), righeValide.Count()) / r.Qta, qtaResiduale);
 
-                empitem.Righe = righeValide.ToList();
-                empitem.Importo = r.Importo;
+                combinataItem.Righe = righeValide.ToList();
+                combinataItem.Importo = r.Importo;
 
-                uselist.Add(empitem);
+                uselist.Add(combinataItem);
                 numeririgaprecedenti.AddRange(righeValide.Select((s) => s.NumeroRiga).ToList());
 
 

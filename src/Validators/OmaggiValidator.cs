@@ -19,15 +19,15 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
 
             // A promotion counts as already applied only when PromozioneID, Id and Cluster all
             // match. In that case the method returns no result instead of adding a second gift.
-            var where = righeGlobaliApplicate.Where(w => w.Cluster.PromozioneID == omaggio.PromozioneID && w.Cluster.Id == omaggio.Id && w.Cluster.Cluster == omaggio.Cluster).ToList();
+            var giaApplicati = righeGlobaliApplicate.Where(w => w.Cluster.PromozioneID == omaggio.PromozioneID && w.Cluster.Id == omaggio.Id && w.Cluster.Cluster == omaggio.Cluster).ToList();
 
-            if (where.Count > 0) return lst;
+            if (giaApplicati.Count > 0) return lst;
 
             // The spend and piece thresholds apply to the whole sale, not only to qualifying
             // lines.
-            if ((vendita.Totale < omaggio.MinimoSpesa)) return lst;
+            if (vendita.Totale < omaggio.MinimoSpesa) return lst;
 
-            if ((vendita.TotaleQta < omaggio.QtaMinimoPezzi)) return lst;
+            if (vendita.TotaleQta < omaggio.QtaMinimoPezzi) return lst;
 
             var righeCondizione = GetRigheValide(omaggio, vendita.Righe, omaggio.QtaMinimoCondizione, omaggio.ArticoliCondizione,
                 omaggio.ArticoliEsclusi.Select(s => s.ArticoliEsclusi).AsEnumerable(), omaggio.EscludiNovita).ToList();
@@ -102,13 +102,13 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
         {
             var lst = new List<ClusterValue>();
 
-            var where = righeGlobaliApplicate.Where(w => w.Cluster.PromozioneID == omaggio.PromozioneID && w.Cluster.Id == omaggio.Id && w.Cluster.Cluster == omaggio.Cluster).ToList();
+            var giaApplicati = righeGlobaliApplicate.Where(w => w.Cluster.PromozioneID == omaggio.PromozioneID && w.Cluster.Id == omaggio.Id && w.Cluster.Cluster == omaggio.Cluster).ToList();
 
-            if (where.Count > 0) return lst;
+            if (giaApplicati.Count > 0) return lst;
 
-            if ((vendita.Totale < omaggio.MinimoSpesa)) return lst;
+            if (vendita.Totale < omaggio.MinimoSpesa) return lst;
 
-            if ((vendita.TotaleQta < omaggio.QtaMinimoPezzi)) return lst;
+            if (vendita.TotaleQta < omaggio.QtaMinimoPezzi) return lst;
 
             var righeCondizione = GetRigheValide(omaggio, vendita.Righe, omaggio.QtaMinimoCondizione, omaggio.ArticoliCondizione,
                 omaggio.ArticoliEsclusi.Select(s => s.ArticoliEsclusi).AsEnumerable(), omaggio.EscludiNovita).ToList();
@@ -152,11 +152,11 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
         public static IEnumerable<VenditaRigaContract> GetRigheValide(Omaggio omaggio, IEnumerable<VenditaRigaContract> righe, decimal qtaMinimoCondizione,
                 string articoliCondizione, IEnumerable<string> articoliEsclusi, bool escludiNovita)
         {
-            var vedita = righe.Where(w => w.TipoRiga.Equals(TipoRigaVenditaEnum.NormaleNoPromo)).ToList();
+            var righeNoPromo = righe.Where(w => w.TipoRiga.Equals(TipoRigaVenditaEnum.NormaleNoPromo)).ToList();
 
-            IQueryable<ArticoloContract> righeValidabili = vedita.Select(s => s.Articolo).AsQueryable();
+            IQueryable<ArticoloContract> articoliValidabili = righeNoPromo.Select(s => s.Articolo).AsQueryable();
 
-            IQueryable<ArticoloContract> articolivalutabili = vedita.Select(s => s.Articolo).AsQueryable();
+            IQueryable<ArticoloContract> articolivalutabili = righeNoPromo.Select(s => s.Articolo).AsQueryable();
 
             if (articolivalutabili.Count() == 0)
                 return new List<VenditaRigaContract>();
@@ -171,7 +171,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 {
                     var expr = (System.Linq.Expressions.Expression<Func<ArticoloContract, bool>>)omaggio.CampiUtente["ARTICOLICONDIZIONE"];
 
-                    var condCount = righeValidabili.Where(expr).Count();
+                    var condCount = articoliValidabili.Where(expr).Count();
                     // The condition is met only when at least one article matches and the match
                     // count reaches qtaMinimoCondizione. Each line counts once, whatever its
                     // quantity.
@@ -183,7 +183,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                     var filter = Newtonsoft.Json.JsonConvert.DeserializeObject<FilterContract>(articoliCondizione);
                     var predicate = FilterHelper.BuildDynamicWhereClause<ArticoloContract>(filter);
 
-                    var condCount = righeValidabili.Where(predicate).Count();
+                    var condCount = articoliValidabili.Where(predicate).Count();
                     if (condCount == 0 || condCount < qtaMinimoCondizione)
                         return new List<VenditaRigaContract>();
                 }
@@ -228,7 +228,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
             #region Articoli Novità
 
             if (escludiNovita)
-                articolivalutabili = articolivalutabili.Where(w => (w.Novita != null && w.Novita == false));
+                articolivalutabili = articolivalutabili.Where(w => w.Novita == false);
 
             #endregion
 
@@ -236,7 +236,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
 
             // Matching is done on the Articolo instances collected above, so lines are matched
             // back to the same objects rather than to equal values.
-            var righeValide = vedita.Where(w => articolivalutabili.Contains(w.Articolo)).ToList();
+            var righeValide = righeNoPromo.Where(w => articolivalutabili.Contains(w.Articolo)).ToList();
 
             return righeValide;
         }

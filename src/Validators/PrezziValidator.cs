@@ -67,7 +67,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
             });
             // There must be at least one free line, and free plus already-applied quantity must
             // reach the target minimum.
-            if (righevalide.ToList().Count == 0 || (righevalide.Sum(s => s.Qta) + qtaapplicata < prezzo.QtaMinimoTarget))
+            if (righevalide.Count == 0 || (righevalide.Sum(s => s.Qta) + qtaapplicata < prezzo.QtaMinimoTarget))
                 return result;
 
             //rimozione delle righe precedenti gia associate a un cluster di tipo prezzo con gli stessi parametri
@@ -222,7 +222,6 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                     foreach (VenditaRigaItem venditaitem in righepotenziali)
                     {
                         ClusterValue cv = new ClusterValue();
-                        cv = new ClusterValue();
                         cv.Cluster = prezzo;
                         cv.RigheVendita.Add(venditaitem);
                         cv.Peso = cv.RigheVendita.Sum(s => s.PesoRiga);
@@ -262,8 +261,8 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
 
             if (prezzo.ScontoMerce)
             {
-                int cluster = result.Count;
-                for (int x = 0; x < cluster; x++)
+                int numerocluster = result.Count;
+                for (int x = 0; x < numerocluster; x++)
                 {
                     ClusterValue clustervalue = result[x];
                     decimal scontolivello = 0;

@@ -223,7 +223,6 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 // Substitute lines owned by a different promotion are kept out so one substitute
                 // is not claimed by two promotions.
                 List<int> righesosdaescludere = articoliSostitutivi.Where(w => w.PromozioneID != cluster.PromozioneID).Select(s => s.NumeroRigaSostituto).ToList();
-                righefiltrate = [];
                 // Contains matches articles by the equality ArticoloContract provides, so lines
                 // sharing an equal article all qualify together.
                 righefiltrate = righevalide.Where(w => articolitarget.Contains(w.Articolo) && !righesosdaescludere.Contains(w.NumeroRiga)).ToList();
@@ -271,8 +270,8 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                                                             List<ClusterValue> righeCluster, decimal minimoValutato,
                                                             decimal scontoTestata, List<int> righeEscluseMinimo)
         {
-            decimal qtacluster, importorighealtricluster, totaleFull, totaleParziale;
-            qtacluster = importorighealtricluster = totaleFull = totaleParziale = 0m;
+            decimal qtacluster, importorighealtricluster, totaleParziale;
+            qtacluster = importorighealtricluster = totaleParziale = 0m;
 
             List<int> numeririgaaltricluster = [];
             List<int> numeririgacluster = [];
@@ -286,8 +285,6 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 numeririgaaltricluster.AddRange(f.RigheVendita.Select(s => s.NumeroRiga));
                 importorighealtricluster += f.RigheVendita.Where(w => !w.ScontoMerce).Sum(s => s.Totale);
             });
-            // totaleFull is worked out but does not feed the returned values.
-            totaleFull = vendita.Righe.Where(w => !numeririgacluster.Contains(w.NumeroRiga) && !numeririgaaltricluster.Contains(w.NumeroRiga)).Sum(s => s.Totale);
             // Quantity left once the quantities of this cluster's lines are taken away from the
             // sale quantity.
             decimal totaleqta = vendita.TotaleQta - qtacluster;

@@ -49,14 +49,14 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
             // period holds points from reasons outside the calculation set.
             var puntiNelPeriodo = GetPuntiNelPeriodo(vp.Intervallo, lastVp, vendita.Data, causaliVendita);
             var puntiNelPeriodoPerIlCalcolo = GetPuntiNelPeriodo(vp.Intervallo, lastVp, vendita.Data, causaliPuntiPeriodo);
-            var counAcquisti = lastVp is not null ? lastVp.VisitaPremiataDettaglioRighe.Count(w => w.ConAcquisto) : 0;
+            var countAcquisti = lastVp is not null ? lastVp.VisitaPremiataDettaglioRighe.Count(w => w.ConAcquisto) : 0;
 
             var fulfilledThreshold = false;
             // True when no counted points exist yet in the period, even if a prior detail exists.
             var hasPendingFirstVisit = puntiNelPeriodoPerIlCalcolo == 0;
             // The total is reached but the required number of purchases is still missing, so
             // further visits stay open.
-            var puntiMaggioriUguali = puntiAssegnati >= vp.PuntiTotali && counAcquisti < vp.TotaleAcquistiObbligatori;
+            var puntiMaggioriUguali = puntiAssegnati >= vp.PuntiTotali && countAcquisti < vp.TotaleAcquistiObbligatori;
             var sommaPiuGrigliaDiverso = !(puntiNelPeriodo == puntiNelPeriodoPerIlCalcolo);
             var lstVisiteNelPeriodo = GetVisiteNelPeriodo(vp.Intervallo, lastVp, vendita.Data, causaliVendita);
 
@@ -125,7 +125,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 }
             }
 
-            short puntiActual = (short)0;
+            short puntiActual = 0;
             // Once visit points are used up in the period, only purchase points are given.
             if (fulfilledThreshold)
                 puntiActual = puntiActualConAcquisto;
@@ -157,7 +157,7 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 {
                     // With 3 required purchases, the campaign completes once the count including
                     // this sale reaches 3.
-                    if ((counAcquisti + (conAcquisto ? 1 : 0)) >= vp.TotaleAcquistiObbligatori)
+                    if ((countAcquisti + (conAcquisto ? 1 : 0)) >= vp.TotaleAcquistiObbligatori)
                     {
                         responseVisita.Completata = true;
                     }
