@@ -100,10 +100,10 @@ namespace TelnoVex.R1Engine.PRM.Application.Validators
                 }
 
 
+                var righecombinateSenzaImporto = uselist.Where((w) => w.Importo == 0).ToList();
                 // With no target left without an amount, nothing is spread.
-                if (totaleimporto > 0 && uselist.Any((w) => w.Importo == 0))
+                if (totaleimporto > 0 && righecombinateSenzaImporto.Count > 0)
                 {
-                    var righecombinateSenzaImporto = uselist.Where((w) => w.Importo == 0).ToList();
                     // Example: 10.00 over 3 units gives 3.33 each, 9.99 in total, and the 0.01
                     // left over goes to the last target.
                     decimal importosingolariga = Math.Round(totaleimporto / righecombinateSenzaImporto.Sum((s) => s.CombinataTarget.Qta), 2);
